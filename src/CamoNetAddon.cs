@@ -414,7 +414,8 @@ namespace CamoNet
             for (int i = 0; i < parts.Count; i++)
             {
                 CamoNetPartModule module = CamoNetCoverage.GetModule(parts[i]);
-                if (module == null || !module.netEnabled || module.parameters == null) continue;
+                // Nets edited on their own no longer follow the defaults and keep their values.
+                if (module == null || !module.netEnabled || module.parameters == null || !module.useGlobalDefaults) continue;
                 CamoNetParameters defaults = CamoNetGlobalSettings.Instance.Defaults;
                 module.parameters.CopyValuesFrom(defaults);
                 module.useGlobalDefaults = true;

@@ -929,8 +929,8 @@ namespace CamoNet
             BaseEvent shape = Events["CycleLeafType"];
             if (shape != null)
             {
-                // Labels fall back to Cross and Black when parameters are null.
-                shape.guiName = "叶子类型：" + CamoNetParameters.LeafTypeName(parameters == null ? CamoNetLeafType.Cross : parameters.LeafType);
+                // Labels fall back to Broadleaf and NaturalGreen when parameters are null.
+                shape.guiName = "叶子类型：" + CamoNetParameters.LeafTypeName(parameters == null ? CamoNetLeafType.Broadleaf : parameters.LeafType);
                 shape.active = paramsShown;
             }
 
@@ -944,7 +944,7 @@ namespace CamoNet
             BaseEvent color = Events["CycleLeafColor"];
             if (color != null)
             {
-                color.guiName = "叶片颜色：" + CamoNetLeafPalette.ColorName(parameters == null ? CamoNetLeafColor.Black : parameters.LeafColor);
+                color.guiName = "叶片颜色：" + CamoNetLeafPalette.ColorName(parameters == null ? CamoNetLeafColor.NaturalGreen : parameters.LeafColor);
                 color.active = paramsShown && parameters != null && parameters.LeafOriginalColor;
             }
 

@@ -662,7 +662,11 @@ namespace UnityEngine.Events
 {
     public delegate void UnityAction<T0>(T0 arg0);
 
-    public class UnityEvent<T0>
+    internal interface IUnityEvent
+    {
+    }
+
+    public class UnityEvent<T0> : IUnityEvent
     {
         private readonly List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
         public int ListenerCount { get { return listeners.Count; } }

@@ -134,12 +134,11 @@ namespace UnityEngine
             Window = null;
         }
 
+        /// <summary>Input that found no control in this pass is dropped.</summary>
         internal static void EndPass()
         {
             Controls = current;
-            if (pendingKind != null && pendingKind != "type") pendingKind = null;
-            if (pendingKind == "type" && LastOutcome != "not found") pendingKind = null;
-            if (pendingKind == "type") pendingKind = null;
+            pendingKind = null;
         }
 
         internal static GUIControl Record(string kind, string text, string value)
@@ -165,9 +164,7 @@ namespace UnityEngine
         {
             if (pendingKind != inputKind) return false;
             string key = inputKind == "click" ? control.Text : control.Caption ?? control.Text;
-            if (key == null) return false;
-            if (key != pendingTarget && !key.StartsWith(pendingTarget, StringComparison.Ordinal)) return false;
-            if (key != pendingTarget && Find(current, null, pendingTarget) != control && HasExactLater(control, inputKind)) return false;
+            if (key == null || !key.StartsWith(pendingTarget, StringComparison.Ordinal)) return false;
             pendingKind = null;
             if (!control.Enabled)
             {
@@ -176,11 +173,6 @@ namespace UnityEngine
             }
             LastOutcome = "done";
             return true;
-        }
-
-        private static bool HasExactLater(GUIControl control, string inputKind)
-        {
-            return false;
         }
 
         internal static string PendingValue { get { return pendingValue; } }

@@ -405,7 +405,10 @@ namespace UnityEngine
                 foreach (FieldInfo field in AllFields(source.GetType()))
                 {
                     if (field.DeclaringType == typeof(Object)) continue;
-                    field.SetValue(c, field.GetValue(source));
+                    object value = field.GetValue(source);
+                    // Listeners added at run time are not serialized, so a clone gets its own empty event.
+                    if (value is Events.IUnityEvent) value = Activator.CreateInstance(value.GetType());
+                    field.SetValue(c, value);
                 }
                 c.gameObject = copy;
                 MonoBehaviour mb = c as MonoBehaviour;
@@ -716,10 +719,6 @@ namespace UnityEngine
         internal static readonly List<Object> PendingDestroy = new List<Object>();
         public static float StepSeconds = 0.02f;
 
-        /// <summary>Called by the host around each OnGUI pass (to feed input and read back controls).</summary>
-        public static event Action BeforeGUI;
-        public static event Action AfterGUI;
-
         public static void Step()
         {
             Time.Advance(StepSeconds);
@@ -737,12 +736,12 @@ namespace UnityEngine
             }
             foreach (Coroutine c in Coroutines.ToArray()) Advance(c);
             Coroutines.RemoveAll(c => c.Done);
-            if (BeforeGUI != null) BeforeGUI();
+            GUIRecorder.BeginPass();
             foreach (MonoBehaviour mb in Behaviours.ToArray())
             {
                 if (mb.started && IsRunning(mb)) mb.Send("OnGUI");
             }
-            if (AfterGUI != null) AfterGUI();
+            GUIRecorder.EndPass();
             FlushDestroys();
             Input.EndFrame();
         }

@@ -472,6 +472,7 @@ namespace CamoNetExample
             }
             Say("press [" + e.guiName + "] on " + PartIds[part]);
             e.Invoke();
+            FrameDriver.Step();
         }
 
         private void SetField(Part part, string name, string value)
@@ -485,6 +486,7 @@ namespace CamoNetExample
             var range = f.uiControlEditor as UI_FloatRange;
             if (range != null) value = Mathf.Clamp(float.Parse(value, Inv), range.minValue, range.maxValue).ToString("R", Inv);
             f.value = value;
+            FrameDriver.Step();
             Say(f.guiName + " (" + name + ") = " + Convert.ToString(f.value, Inv) + " on " + PartIds[part]);
         }
 
@@ -552,6 +554,7 @@ namespace CamoNetExample
                     if (filter != null && filter.sharedMesh != null)
                     {
                         sb.Append(" verts=" + filter.sharedMesh.vertexCount + " tris=" + filter.sharedMesh.triangles.Length / 3 + " submeshes=" + filter.sharedMesh.subMeshCount);
+                        if (t.name == "CamoNet_Leaves" && renderer != null) sb.Append(" leaf colour " + LeafColour(filter.sharedMesh, renderer.sharedMaterial));
                     }
                     if (renderer != null)
                     {
@@ -567,6 +570,22 @@ namespace CamoNetExample
                     output.WriteLine(sb.ToString());
                 }
             }
+        }
+
+        /// <summary>The mean leaf colour: from the palette texture at each vertex's UV, else the vertex colours.</summary>
+        public static Color LeafColour(Mesh mesh, Material material)
+        {
+            var atlas = material != null ? material.mainTexture as Texture2D : null;
+            Vector2[] uvs = mesh.uv;
+            Color[] colors = mesh.colors;
+            Color sum = Color.clear;
+            for (int i = 0; i < mesh.vertexCount; i++)
+            {
+                Color c = colors.Length == mesh.vertexCount ? colors[i] : Color.white;
+                if (atlas != null && atlas.isReadable) c *= atlas.GetPixel((int)(uvs[i].x * atlas.width), (int)(uvs[i].y * atlas.height));
+                sum += c;
+            }
+            return mesh.vertexCount > 0 ? sum / mesh.vertexCount : sum;
         }
 
         private static string Describe(Bounds b)

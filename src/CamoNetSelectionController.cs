@@ -14,6 +14,12 @@ namespace CamoNet
     {
         private readonly CamoNetAddon addon;
         private readonly List<Part> candidates = new List<Part>();
+        /// <summary>
+        /// Scene parts and their world-space geometry, captured when Space goes down so a held key
+        /// does not capture every part again each frame.
+        /// </summary>
+        private List<Part> sceneParts;
+        private CamoNetPartMesh[] sceneMeshes;
 
         internal CamoNetSelectionController(CamoNetAddon addon, CamoNetSelectionPurpose purpose)
         {
@@ -81,13 +87,21 @@ namespace CamoNet
             {
                 return;
             }
+            if (sceneParts == null || Input.GetKeyDown(KeyCode.Space))
+            {
+                sceneParts = CamoNetCoverage.GetSceneParts();
+                sceneMeshes = new CamoNetPartMesh[sceneParts.Count];
+                for (int i = 0; i < sceneParts.Count; i++)
+                {
+                    sceneMeshes[i] = CamoNetPartMesh.Capture(sceneParts[i], null);
+                }
+            }
+            List<Part> parts = sceneParts;
+            CamoNetPartMesh[] meshes = sceneMeshes;
             Ray ray = camera.ScreenPointToRay(Input.mousePosition);
-            List<Part> parts = CamoNetCoverage.GetSceneParts();
-            var meshes = new CamoNetPartMesh[parts.Count];
             float nearest = float.MaxValue;
             for (int i = 0; i < parts.Count; i++)
             {
-                meshes[i] = CamoNetPartMesh.Capture(parts[i], null);
                 if (meshes[i] == null)
                 {
                     continue;

@@ -367,13 +367,14 @@ namespace UnityEngine
         internal override void DestroyNow()
         {
             if (destroyed) return;
-            foreach (Transform child in transform.children.ToArray()) child.gameObject.DestroyNow();
+            Transform t = transform;
+            foreach (Transform child in t.children.ToArray()) child.gameObject.DestroyNow();
             foreach (Component c in components.ToArray())
             {
                 if (!(c is Transform)) c.DestroyNow();
             }
-            transform.DestroyNow();
-            if (transform.parent != null) transform.parent.children.Remove(transform);
+            if (t.parent != null) t.parent.children.Remove(t);
+            t.DestroyNow();
             base.DestroyNow();
         }
 
@@ -466,7 +467,7 @@ namespace UnityEngine
             if (destroyed) return;
             MonoBehaviour mb = this as MonoBehaviour;
             if (mb != null && mb.awoken) mb.Send("OnDestroy");
-            if (owner != null) owner.components.Remove(this);
+            if (owner != null && !(this is Transform)) owner.components.Remove(this);
             base.DestroyNow();
         }
 

@@ -385,6 +385,10 @@ namespace CamoNet
 
             // 在写入对称部件前，先把当前面板上未应用的编辑读入源头。
             PollFieldChanges();
+            if (uiDirty)
+            {
+                ApplyUiToParameters();
+            }
 
             List<Part> group = new List<Part>();
             CamoNetCoverage.AddSymmetryGroup(part, group);

@@ -103,6 +103,12 @@ namespace CamoNetExample
             canvas.transform.SetParent(ui.transform, false);
             var controller = new GameObject("UIPartActionController");
             UIPartActionController.Instance = controller.AddComponent<UIPartActionController>();
+            AddColorPickerPrefab();
+        }
+
+        /// <summary>KSP's PAW colour-picker prefab: an inactive item row with its select window and picker.</summary>
+        public void AddColorPickerPrefab()
+        {
             var prefab = new GameObject("UIPartActionColorPicker", typeof(RectTransform));
             prefab.SetActive(false);
             UIPartActionColorPicker item = prefab.AddComponent<UIPartActionColorPicker>();

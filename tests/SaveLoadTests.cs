@@ -51,7 +51,7 @@ namespace CamoNet.Tests
                 Assert.False(TestHost.Module("GearFixed").netEnabled);
                 Assert.Null(TestHost.NetPiece(TestHost.Part("GearFixed"), "CamoNet_Surface"));
             }
-            Assert.Equal(HighLogic.LoadedScene, GameScenes.FLIGHT);
+            Assert.Equal(GameScenes.FLIGHT, HighLogic.LoadedScene);
             Assert.Equal(7, CamoNetCoverage.GetSceneParts().Count);
         }
 

@@ -78,13 +78,15 @@ namespace CamoNet.Tests
             Assert.False(CamoNetAddon.Instance.HasSelectionCandidates);
 
             // A ray through the tank hits its front face first; the elevons lie about 1.7 m from that point,
-            // the cockpit and the gear 2 m or more.
+            // the cockpit and the gear 2 m or more, and the solar panel moved behind the tank 3 m.
+            TestHost.Part("standinSolarPanel").transform.position = new Vector3(0f, 0f, 2.5f);
             host.Execute("hover standinTank");
             host.Execute("key Space tap");
             host.Execute("key Return tap");
             Assert.True(TestHost.Module("standinTank").netEnabled);
             Assert.False(TestHost.Module("standinWing_4002").netEnabled);
             Assert.False(TestHost.Module("GearFixed").netEnabled);
+            Assert.False(TestHost.Module("standinSolarPanel").netEnabled);
 
             CamoNetGlobalSettings.Instance.SelectionRadius = 1.9f;
             host.Execute("hover standinTank");

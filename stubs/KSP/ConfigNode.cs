@@ -24,17 +24,10 @@ public class ConfigNode
     public readonly List<Value> values = new List<Value>();
     public readonly List<ConfigNode> nodes = new List<ConfigNode>();
 
-    public ConfigNode() : this("root")
-    {
-    }
-
     public ConfigNode(string name)
     {
         this.name = name;
     }
-
-    public int CountValues { get { return values.Count; } }
-    public int CountNodes { get { return nodes.Count; } }
 
     private static string Text(object value)
     {
@@ -44,11 +37,6 @@ public class ConfigNode
     public void AddValue(string name, object value)
     {
         values.Add(new Value(name, Text(value)));
-    }
-
-    public bool HasValue(string name)
-    {
-        return values.Exists(v => v.name == name);
     }
 
     /// <summary>The first value with that name, or null.</summary>
@@ -76,17 +64,6 @@ public class ConfigNode
         return true;
     }
 
-    public void RemoveValue(string name)
-    {
-        int index = values.FindIndex(v => v.name == name);
-        if (index >= 0) values.RemoveAt(index);
-    }
-
-    public void RemoveValues(string name)
-    {
-        values.RemoveAll(v => v.name == name);
-    }
-
     public void ClearValues()
     {
         values.Clear();
@@ -105,11 +82,6 @@ public class ConfigNode
         return node;
     }
 
-    public bool HasNode(string name)
-    {
-        return nodes.Exists(n => n.name == name);
-    }
-
     public ConfigNode GetNode(string name)
     {
         return nodes.Find(n => n.name == name);
@@ -120,25 +92,10 @@ public class ConfigNode
         return nodes.FindAll(n => n.name == name).ToArray();
     }
 
-    public ConfigNode[] GetNodes()
-    {
-        return nodes.ToArray();
-    }
-
     public void RemoveNode(string name)
     {
         int index = nodes.FindIndex(n => n.name == name);
         if (index >= 0) nodes.RemoveAt(index);
-    }
-
-    public void RemoveNodes(string name)
-    {
-        nodes.RemoveAll(n => n.name == name);
-    }
-
-    public void ClearNodes()
-    {
-        nodes.Clear();
     }
 
     public ConfigNode CreateCopy()

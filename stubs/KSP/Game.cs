@@ -11,15 +11,8 @@ using UnityEngine.Events;
 public enum GameScenes
 {
     LOADING = 0,
-    LOADINGBUFFER = 1,
-    MAINMENU = 2,
-    SETTINGS = 3,
-    CREDITS = 4,
-    SPACECENTER = 5,
     EDITOR = 6,
-    FLIGHT = 7,
-    TRACKSTATION = 8,
-    PSYSTEM = 9
+    FLIGHT = 7
 }
 
 public static class HighLogic
@@ -35,7 +28,6 @@ public class EventVoid
     public delegate void OnEvent();
 
     private readonly List<OnEvent> handlers = new List<OnEvent>();
-    public int Count { get { return handlers.Count; } }
     public void Add(OnEvent handler) { handlers.Add(handler); }
     public void Remove(OnEvent handler) { handlers.RemoveAll(h => h == handler); }
 
@@ -50,7 +42,6 @@ public class EventData<T>
     public delegate void OnEvent(T data);
 
     private readonly List<OnEvent> handlers = new List<OnEvent>();
-    public int Count { get { return handlers.Count; } }
     public void Add(OnEvent handler) { handlers.Add(handler); }
     public void Remove(OnEvent handler) { handlers.RemoveAll(h => h == handler); }
 
@@ -69,10 +60,7 @@ public static class GameEvents
 
 public enum ScreenMessageStyle
 {
-    UPPER_LEFT,
-    UPPER_CENTER,
-    UPPER_RIGHT,
-    LOWER_CENTER
+    UPPER_CENTER = 1
 }
 
 public sealed class ScreenMessage
@@ -99,7 +87,6 @@ public sealed class GameDatabase
         public string name;
         public Texture2D texture;
         public bool isNormalMap;
-        public bool isReadable;
     }
 
     public static GameDatabase Instance;
@@ -176,7 +163,6 @@ public class Vessel : MonoBehaviour
 {
     public List<Part> parts = new List<Part>();
     public Part rootPart;
-    public string vesselName;
 }
 
 public static class FlightGlobals
@@ -281,14 +267,9 @@ namespace KSP.UI.Screens
         [Flags]
         public enum AppScenes
         {
-            NEVER = 0,
-            SPACECENTER = 1,
             FLIGHT = 2,
-            MAPVIEW = 4,
             VAB = 8,
-            SPH = 16,
-            TRACKSTATION = 32,
-            ALWAYS = 63
+            SPH = 16
         }
 
         public static ApplicationLauncher Instance;

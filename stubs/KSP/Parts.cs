@@ -16,18 +16,10 @@ public sealed class KSPAddon : Attribute
 {
     public enum Startup
     {
-        Instantly = -2,
         EveryScene = -1,
-        MainMenu = 2,
-        Settings = 3,
-        Credits = 4,
-        SpaceCentre = 5,
         EditorAny = 6,
         Flight = 7,
-        TrackingStation = 8,
-        PSystemSpawn = 9,
-        FlightAndEditor = 10,
-        FlightAndKSC = 11
+        FlightAndEditor = 10
     }
 
     public Startup startup;
@@ -58,8 +50,6 @@ public sealed class KSPField : Attribute
     public bool guiActive;
     public bool guiActiveEditor = true;
     public string guiName = string.Empty;
-    public string guiUnits = string.Empty;
-    public string guiFormat = string.Empty;
 }
 
 [AttributeUsage(AttributeTargets.Method)]
@@ -68,7 +58,6 @@ public sealed class KSPEvent : Attribute
     public bool active = true;
     public bool guiActive;
     public bool guiActiveEditor;
-    public bool guiActiveUnfocused;
     public string guiName = string.Empty;
 }
 
@@ -76,8 +65,6 @@ public sealed class KSPEvent : Attribute
 public enum UI_Scene
 {
     None = 0,
-    Flight = 1,
-    Editor = 2,
     All = 3
 }
 
@@ -143,8 +130,6 @@ public sealed class BaseEventList : IEnumerable<BaseEvent>
         }
     }
 
-    public int Count { get { return events.Count; } }
-
     public BaseEvent this[string name]
     {
         get { return events.Find(e => e.name == name); }
@@ -179,7 +164,6 @@ public sealed class BaseField
     public bool isPersistant { get; private set; }
     public UI_Control uiControlEditor { get; private set; }
     public UI_Control uiControlFlight { get; private set; }
-    public Type FieldType { get { return field.FieldType; } }
 
     /// <summary>Reads the field; set converts text (invariant culture) to the field's type.</summary>
     public object value
@@ -215,8 +199,6 @@ public sealed class BaseFieldList : IEnumerable<BaseField>
             if (attribute != null) fields.Add(new BaseField(host, f, attribute));
         }
     }
-
-    public int Count { get { return fields.Count; } }
 
     public BaseField this[string name]
     {
@@ -257,15 +239,8 @@ public class PartModule : MonoBehaviour
 {
     public enum StartState
     {
-        None = 0,
         Editor = 1,
-        PreLaunch = 2,
-        Landed = 4,
-        Docked = 8,
-        Flying = 16,
-        Splashed = 32,
-        SubOrbital = 64,
-        Orbital = 128
+        Landed = 4
     }
 
     private BaseEventList events;
@@ -310,11 +285,6 @@ public sealed class PartModuleList : IEnumerable<PartModule>
 
     public int Count { get { return modules.Count; } }
     public PartModule this[int index] { get { return modules[index]; } }
-
-    public PartModule this[string moduleName]
-    {
-        get { return modules.Find(m => m.moduleName == moduleName); }
-    }
 
     public void Add(PartModule module) { modules.Add(module); }
     public IEnumerator<PartModule> GetEnumerator() { return modules.GetEnumerator(); }

@@ -38,13 +38,10 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0,
         Return = 13,
         Escape = 27,
         Space = 32,
-        KeypadEnter = 271,
-        Mouse0 = 323,
-        Mouse1 = 324
+        KeypadEnter = 271
     }
 
     /// <summary>Keys and mouse are set by the host; down and up flags last one frame.</summary>
@@ -57,7 +54,6 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) { return Held.Contains(key); }
         public static bool GetKeyDown(KeyCode key) { return Down.Contains(key); }
-        public static bool GetKeyUp(KeyCode key) { return Up.Contains(key); }
 
         public static void SetKey(KeyCode key, bool pressed)
         {
@@ -78,18 +74,16 @@ namespace UnityEngine
         public static int height { get; set; } = 1080;
     }
 
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, DXT1 = 10, DXT5 = 12 }
+    public enum TextureFormat { RGBA32 = 4 }
     public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
-    public enum ScaleMode { StretchToFill = 0, ScaleAndCrop = 1, ScaleToFit = 2 }
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+    public enum TextureWrapMode { Clamp = 1 }
+    public enum ScaleMode { StretchToFill = 0, ScaleToFit = 2 }
+    public enum RenderMode { ScreenSpaceOverlay = 0 }
 
     public class Camera : Behaviour
     {
         private static Camera mainCamera;
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public int pixelWidth { get { return Screen.width; } }
         public int pixelHeight { get { return Screen.height; } }
         public float aspect { get { return (float)pixelWidth / pixelHeight; } }
@@ -225,12 +219,6 @@ namespace UnityEngine
             submeshes[submesh] = (int[])indices.Clone();
         }
 
-        public int[] GetTriangles(int submesh)
-        {
-            CheckReadable();
-            return (int[])submeshes[submesh].Clone();
-        }
-
         public void GetVertices(List<Vector3> output)
         {
             CheckReadable();
@@ -240,37 +228,12 @@ namespace UnityEngine
 
         public void MarkDynamic() { }
 
-        public void Clear()
-        {
-            vertexArray = new Vector3[0];
-            normalArray = new Vector3[0];
-            uvArray = new Vector2[0];
-            colorArray = new Color[0];
-            submeshes = new List<int[]> { new int[0] };
-        }
-
         public void RecalculateBounds()
         {
             if (vertexArray.Length == 0) { bounds = new Bounds(Vector3.zero, Vector3.zero); return; }
             Vector3 min = vertexArray[0], max = vertexArray[0];
             foreach (Vector3 v in vertexArray) { min = Vector3.Min(min, v); max = Vector3.Max(max, v); }
             bounds = new Bounds((min + max) * 0.5f, max - min);
-        }
-
-        /// <summary>Area-weighted vertex normals from the triangles.</summary>
-        public void RecalculateNormals()
-        {
-            var result = new Vector3[vertexArray.Length];
-            foreach (int[] s in submeshes)
-            {
-                for (int i = 0; i + 2 < s.Length; i += 3)
-                {
-                    Vector3 n = Vector3.Cross(vertexArray[s[i + 1]] - vertexArray[s[i]], vertexArray[s[i + 2]] - vertexArray[s[i]]);
-                    result[s[i]] += n; result[s[i + 1]] += n; result[s[i + 2]] += n;
-                }
-            }
-            for (int i = 0; i < result.Length; i++) result[i] = result[i].normalized;
-            normalArray = result;
         }
 
         /// <summary>markNoLongerReadable frees the CPU copy, as for a mesh imported without Read/Write.</summary>
@@ -283,11 +246,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh
-        {
-            get { return sharedMesh; }
-            set { sharedMesh = value; }
-        }
     }
 
     public class Renderer : Component
@@ -296,7 +254,6 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public bool isVisible { get { return enabled && gameObject.activeInHierarchy; } }
 
         public Material sharedMaterial
         {
@@ -308,18 +265,6 @@ namespace UnityEngine
         {
             get { return (Material[])materialArray.Clone(); }
             set { materialArray = value != null ? (Material[])value.Clone() : new Material[0]; }
-        }
-
-        public Material material
-        {
-            get { return sharedMaterial; }
-            set { sharedMaterial = value; }
-        }
-
-        public Material[] materials
-        {
-            get { return sharedMaterials; }
-            set { sharedMaterials = value; }
         }
 
         /// <summary>World-space box around the mesh bounds' eight corners.</summary>
@@ -398,13 +343,6 @@ namespace UnityEngine
             name = string.Empty;
         }
 
-        public Material(Material source) : this(source.shader)
-        {
-            foreach (KeyValuePair<string, object> pair in source.values) values[pair.Key] = pair.Value;
-            renderQueue = source.renderQueue;
-            name = source.name;
-        }
-
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = 2000;
 
@@ -426,9 +364,7 @@ namespace UnityEngine
         public void SetColor(string property, Color value) { values[property] = value; }
         public Color GetColor(string property) { return Get(property, Color.white); }
         public void SetFloat(string property, float value) { values[property] = value; }
-        public float GetFloat(string property) { return Get(property, 0f); }
         public void SetInt(string property, int value) { values[property] = (float)value; }
-        public int GetInt(string property) { return (int)Get(property, 0f); }
         public void SetTexture(string property, Texture value) { values[property] = value; }
         public Texture GetTexture(string property) { return Get<Texture>(property, null); }
         public void SetTextureScale(string property, Vector2 value) { values[property + "_ST"] = value; }
@@ -452,10 +388,6 @@ namespace UnityEngine
     {
         private static Texture2D white;
         private Color32[] cpuPixels;
-
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true)
-        {
-        }
 
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
@@ -503,21 +435,6 @@ namespace UnityEngine
             cpuPixels = (Color32[])pixels.Clone();
         }
 
-        public Color[] GetPixels()
-        {
-            CheckReadable();
-            var result = new Color[cpuPixels.Length];
-            for (int i = 0; i < result.Length; i++) result[i] = cpuPixels[i];
-            return result;
-        }
-
-        public void SetPixels(Color[] pixels)
-        {
-            var converted = new Color32[pixels.Length];
-            for (int i = 0; i < pixels.Length; i++) converted[i] = pixels[i];
-            SetPixels32(converted);
-        }
-
         public Color GetPixel(int x, int y)
         {
             CheckReadable();
@@ -526,23 +443,12 @@ namespace UnityEngine
             return cpuPixels[y * width + x];
         }
 
-        public void SetPixel(int x, int y, Color color)
-        {
-            CheckReadable();
-            cpuPixels[y * width + x] = color;
-        }
-
         /// <summary>Uploads the CPU pixels to the GPU copy; makeNoLongerReadable drops the CPU copy.</summary>
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
             CheckReadable();
             GpuPixels = (Color32[])cpuPixels.Clone();
             if (makeNoLongerReadable) cpuPixels = null;
-        }
-
-        public void Apply()
-        {
-            Apply(true, false);
         }
 
         /// <summary>Copies a block of the active render target into the CPU pixels (origin bottom-left).</summary>
@@ -623,12 +529,6 @@ namespace UnityEngine
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchoredPosition { get; set; }
-        public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
-
-        public Rect rect
-        {
-            get { return new Rect(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y); }
-        }
     }
 
     public static class RectTransformUtility
@@ -647,10 +547,10 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-    public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
-    public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
-    public enum CullMode { Off = 0, Front = 1, Back = 2 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
+    public enum IndexFormat { UInt32 = 1 }
+    public enum BlendMode { SrcAlpha = 5, OneMinusSrcAlpha = 10 }
+    public enum CullMode { Off = 0, Back = 2 }
 }
 
 namespace UnityEngine.UI
@@ -672,7 +572,6 @@ namespace UnityEngine.Events
         public int ListenerCount { get { return listeners.Count; } }
         public void AddListener(UnityAction<T0> call) { listeners.Add(call); }
         public void RemoveListener(UnityAction<T0> call) { listeners.RemoveAll(l => l == call); }
-        public void RemoveAllListeners() { listeners.Clear(); }
         public void Invoke(T0 arg0)
         {
             foreach (UnityAction<T0> l in listeners.ToArray()) l(arg0);

@@ -8,9 +8,9 @@ using System.Globalization;
 
 namespace UnityEngine
 {
-    public enum FontStyle { Normal = 0, Bold = 1, Italic = 2, BoldAndItalic = 3 }
+    public enum FontStyle { Bold = 1 }
 
-    public enum TextAnchor { UpperLeft = 0, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { MiddleRight = 5 }
 
     public sealed class GUIStyleState
     {
@@ -46,11 +46,7 @@ namespace UnityEngine
     public sealed class GUISkin : Object
     {
         public GUIStyle label = new GUIStyle { fontSize = 12 };
-        public GUIStyle button = new GUIStyle { fontSize = 12 };
         public GUIStyle textField = new GUIStyle { fontSize = 12 };
-        public GUIStyle toggle = new GUIStyle { fontSize = 12 };
-        public GUIStyle window = new GUIStyle { fontSize = 12 };
-        public GUIStyle box = new GUIStyle { fontSize = 12 };
     }
 
     public sealed class GUILayoutOption
@@ -219,7 +215,6 @@ namespace UnityEngine
 
         public static void SetNextControlName(string name) { GUIRecorder.NextName = name; }
         public static string GetNameOfFocusedControl() { return GUIRecorder.Focused ?? string.Empty; }
-        public static void FocusControl(string name) { GUIRecorder.Focused = name ?? string.Empty; }
     }
 
     public static class GUILayout
@@ -239,8 +234,6 @@ namespace UnityEngine
 
         public static void BeginHorizontal(params GUILayoutOption[] options) { GUIRecorder.Row = null; }
         public static void EndHorizontal() { GUIRecorder.Row = null; }
-        public static void BeginVertical(params GUILayoutOption[] options) { }
-        public static void EndVertical() { }
 
         public static Vector2 BeginScrollView(Vector2 position, bool alwaysHorizontal, bool alwaysVertical, params GUILayoutOption[] options)
         {
@@ -269,11 +262,6 @@ namespace UnityEngine
                 return v == "true" || v == "on" || v == "1";
             }
             return value;
-        }
-
-        public static string TextField(string text, params GUILayoutOption[] options)
-        {
-            return TextField(text, null, options);
         }
 
         /// <summary>The focused field takes the host's typed text in the pass after the type command.</summary>

@@ -13,15 +13,7 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
-        HideAndDontSave = 61
+        DontSave = 52
     }
 
     public class Object
@@ -81,11 +73,6 @@ namespace UnityEngine
             return !(a == b);
         }
 
-        public static implicit operator bool(Object o)
-        {
-            return !IsNull(o);
-        }
-
         public override string ToString()
         {
             return name + " (" + GetType().Name + ")";
@@ -95,11 +82,6 @@ namespace UnityEngine
         {
             if (IsNull(obj)) return;
             FrameDriver.PendingDestroy.Add(obj);
-        }
-
-        public static void Destroy(Object obj, float delay)
-        {
-            Destroy(obj);
         }
 
         public static void DestroyImmediate(Object obj)
@@ -115,11 +97,6 @@ namespace UnityEngine
         }
 
         /// <summary>Clones an object; a GameObject or component is cloned with its whole hierarchy.</summary>
-        public static T Instantiate<T>(T original) where T : Object
-        {
-            return Instantiate(original, null, false);
-        }
-
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
             if (IsNull(original)) throw new ArgumentException("The Object you want to instantiate is null.");
@@ -139,11 +116,6 @@ namespace UnityEngine
             copy.transform.SetParent(parent, worldPositionStays);
             copy.RunPendingAwake();
             return (T)map[original];
-        }
-
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
-        {
-            return Instantiate(original, parent, false);
         }
 
         internal virtual Object CloneAsset()
@@ -172,12 +144,6 @@ namespace UnityEngine
                     if (!field.IsInitOnly) yield return field;
                 }
             }
-        }
-
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            T[] all = FindObjectsOfType<T>();
-            return all.Length > 0 ? all[0] : null;
         }
 
         public static T[] FindObjectsOfType<T>() where T : Object
@@ -216,10 +182,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         private bool activeSelfValue = true;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name) : this(name, new Type[0])
         {
         }
@@ -238,7 +200,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get { return (Transform)components[0]; } }
-        public GameObject gameObject { get { return this; } }
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool activeSelf { get { return activeSelfValue; } }
@@ -303,15 +264,6 @@ namespace UnityEngine
             return null;
         }
 
-        public Component GetComponent(Type type)
-        {
-            foreach (Component c in components)
-            {
-                if (type.IsInstanceOfType(c) && !c.destroyed) return c;
-            }
-            return null;
-        }
-
         public T[] GetComponents<T>() where T : class
         {
             var result = new List<T>();
@@ -323,20 +275,10 @@ namespace UnityEngine
             return result.ToArray();
         }
 
-        public T GetComponentInChildren<T>() where T : class
-        {
-            return GetComponentInChildren<T>(false);
-        }
-
         public T GetComponentInChildren<T>(bool includeInactive) where T : class
         {
             T[] all = GetComponentsInChildren<T>(includeInactive);
             return all.Length > 0 ? all[0] : null;
-        }
-
-        public T[] GetComponentsInChildren<T>() where T : class
-        {
-            return GetComponentsInChildren<T>(false);
         }
 
         /// <summary>Depth first, this object first, as Unity orders them.</summary>
@@ -448,14 +390,7 @@ namespace UnityEngine
             set { if (owner != null) owner.name = value; else base.name = value; }
         }
 
-        public string tag
-        {
-            get { return owner.tag; }
-            set { owner.tag = value; }
-        }
-
         public T GetComponent<T>() where T : class { return owner.GetComponent<T>(); }
-        public T[] GetComponents<T>() where T : class { return owner.GetComponents<T>(); }
         public T GetComponentInChildren<T>() where T : class { return owner.GetComponentInChildren<T>(false); }
         public T GetComponentInChildren<T>(bool includeInactive) where T : class { return owner.GetComponentInChildren<T>(includeInactive); }
         public T[] GetComponentsInChildren<T>() where T : class { return owner.GetComponentsInChildren<T>(false); }
@@ -499,9 +434,6 @@ namespace UnityEngine
             set { SetParent(value, true); }
         }
 
-        public int childCount { get { return children.Count; } }
-        public Transform GetChild(int index) { return children[index]; }
-
         public Transform root
         {
             get
@@ -510,11 +442,6 @@ namespace UnityEngine
                 while (t.parentTransform != null) t = t.parentTransform;
                 return t;
             }
-        }
-
-        public void SetParent(Transform newParent)
-        {
-            SetParent(newParent, true);
         }
 
         public void SetParent(Transform newParent, bool worldPositionStays)
@@ -599,20 +526,7 @@ namespace UnityEngine
             }
         }
 
-        public Vector3 forward { get { return rotation * Vector3.forward; } }
-        public Vector3 up { get { return rotation * Vector3.up; } }
-        public Vector3 right { get { return rotation * Vector3.right; } }
-
         public Vector3 TransformPoint(Vector3 point) { return localToWorldMatrix.MultiplyPoint3x4(point); }
-        public Vector3 InverseTransformPoint(Vector3 point) { return worldToLocalMatrix.MultiplyPoint3x4(point); }
-        public Vector3 TransformDirection(Vector3 direction) { return rotation * direction; }
-        public Vector3 TransformVector(Vector3 vector) { return localToWorldMatrix.MultiplyVector(vector); }
-
-        public void LookAt(Vector3 worldPosition)
-        {
-            Vector3 direction = worldPosition - position;
-            if (direction.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(direction, Vector3.up);
-        }
 
         public IEnumerator GetEnumerator()
         {
@@ -623,7 +537,6 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled { get { return enabled && gameObject != null && gameObject.activeInHierarchy; } }
     }
 
     public sealed class Coroutine
@@ -687,24 +600,6 @@ namespace UnityEngine
             FrameDriver.Advance(coroutine);
             if (!coroutine.Done) FrameDriver.Coroutines.Add(coroutine);
             return coroutine;
-        }
-
-        public void StopCoroutine(Coroutine coroutine)
-        {
-            if (coroutine != null) coroutine.Done = true;
-        }
-
-        public void StopAllCoroutines()
-        {
-            foreach (Coroutine c in FrameDriver.Coroutines)
-            {
-                if (c.Owner == (object)this) c.Done = true;
-            }
-        }
-
-        public static void print(object message)
-        {
-            Debug.Log(message);
         }
     }
 

@@ -194,16 +194,8 @@ namespace CamoNetExample
             go.tag = "MainCamera";
             SceneCamera = go.AddComponent<Camera>();
             Camera.main = SceneCamera;
-            Bounds bounds = new Bounds(Vector3.zero, Vector3.zero);
-            bool first = true;
-            foreach (Part p in Parts)
-            {
-                foreach (Renderer r in p.GetComponentsInChildren<Renderer>(true))
-                {
-                    if (first) bounds = r.bounds; else bounds.Encapsulate(r.bounds);
-                    first = false;
-                }
-            }
+            Bounds bounds = Parts.Count > 0 ? PartBounds(Parts[0]) : new Bounds(Vector3.zero, Vector3.zero);
+            foreach (Part p in Parts) bounds.Encapsulate(PartBounds(p));
             float radius = Mathf.Max(1f, bounds.extents.magnitude);
             float distance = radius * 1.2f / Mathf.Tan(SceneCamera.fieldOfView * 0.5f * Mathf.Deg2Rad);
             go.transform.position = bounds.center - Vector3.forward * distance;

@@ -133,7 +133,7 @@ namespace CamoNet
             Vector3 dir=p1-p0, e1=v1-v0, e2=v2-v0, h=Vector3.Cross(dir,e2); float a=Vector3.Dot(e1,h); if(Mathf.Abs(a)<1e-8f) return false;
             float f=1f/a; Vector3 s=p0-v0; float u=Vector3.Dot(s,h)*f; if(u<0f||u>1f) return false; Vector3 q=Vector3.Cross(s,e1); float v=Vector3.Dot(dir,q)*f; if(v<0f||u+v>1f) return false; float t=Vector3.Dot(e2,q)*f; return t>=0f&&t<=1f;
         }
-        private static float PointTriangleDistanceSquared(Vector3 point, Vector3 a, Vector3 b, Vector3 c)
+        internal static float PointTriangleDistanceSquared(Vector3 point, Vector3 a, Vector3 b, Vector3 c)
         {
             // This finds the nearest feature of the triangle (vertex, edge or face) and returns
             // the squared distance, which callers compare with tolSq.

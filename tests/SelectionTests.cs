@@ -9,12 +9,18 @@ namespace CamoNet.Tests
     {
         private static KspHost StartSelection(string button)
         {
-            KspHost host = TestHost.Load(GameScenes.EDITOR);
-            host.Execute("toolbar");
-            host.Frames(1);
+            KspHost host = TestHost.OpenWindow(GameScenes.EDITOR);
             host.Execute("click " + button);
             Assert.Equal("done", GUIRecorder.LastOutcome);
             return host;
+        }
+
+        /// <summary>Points at the part, taps Space over it and commits with Enter.</summary>
+        private static void SweepAndCommit(KspHost host, string part)
+        {
+            host.Execute("hover " + part);
+            host.Execute("key Space tap");
+            host.Execute("key Return tap");
         }
 
         [Fact]
@@ -60,9 +66,7 @@ namespace CamoNet.Tests
             KspHost host = StartSelection("移除覆盖");
             CamoNetCoverage.AddNetWithSymmetry(TestHost.Part("standinWing_4002"));
             CamoNetCoverage.AddNetWithSymmetry(TestHost.Part("standinTank"));
-            host.Execute("hover standinWing_4002");
-            host.Execute("key Space tap");
-            host.Execute("key Return tap");
+            SweepAndCommit(host, "standinWing_4002");
             Assert.False(TestHost.Module("standinWing_4002").netEnabled);
             Assert.False(TestHost.Module("standinWing_4003").netEnabled);
             Assert.True(TestHost.Module("standinTank").netEnabled);
@@ -80,18 +84,14 @@ namespace CamoNet.Tests
             // A ray through the tank hits its front face first; the elevons lie about 1.7 m from that point,
             // the cockpit and the gear 2 m or more, and the solar panel moved behind the tank 3 m.
             TestHost.Part("standinSolarPanel").transform.position = new Vector3(0f, 0f, 2.5f);
-            host.Execute("hover standinTank");
-            host.Execute("key Space tap");
-            host.Execute("key Return tap");
+            SweepAndCommit(host, "standinTank");
             Assert.True(TestHost.Module("standinTank").netEnabled);
             Assert.False(TestHost.Module("standinWing_4002").netEnabled);
             Assert.False(TestHost.Module("GearFixed").netEnabled);
             Assert.False(TestHost.Module("standinSolarPanel").netEnabled);
 
             CamoNetGlobalSettings.Instance.SelectionRadius = 1.9f;
-            host.Execute("hover standinTank");
-            host.Execute("key Space tap");
-            host.Execute("key Return tap");
+            SweepAndCommit(host, "standinTank");
             Assert.True(TestHost.Module("standinWing_4002").netEnabled);
             Assert.True(TestHost.Module("standinWing_4003").netEnabled);
             Assert.False(TestHost.Module("standinCockpit").netEnabled);
@@ -100,9 +100,7 @@ namespace CamoNet.Tests
         [Fact]
         public void FlightOffersOnlyAMessage()
         {
-            KspHost host = TestHost.Load(GameScenes.FLIGHT);
-            host.Execute("toolbar");
-            host.Frames(1);
+            KspHost host = TestHost.OpenWindow(GameScenes.FLIGHT);
             host.Execute("click 开始覆盖");
             Assert.Equal("disabled", GUIRecorder.LastOutcome);
             Assert.Contains(GUIRecorder.Controls, c => c.Text == "飞行场景不提供扫过式选择；请点击部件，在 PAW 中覆盖/移除和调整。");

@@ -91,6 +91,15 @@ namespace CamoNet.Tests
             return Host;
         }
 
+        /// <summary>Loads the scene and opens the CamoNet window from the toolbar.</summary>
+        internal static KspHost OpenWindow(GameScenes scene)
+        {
+            KspHost loaded = Load(scene);
+            loaded.Execute("toolbar");
+            loaded.Frames(1);
+            return loaded;
+        }
+
         internal static Part Part(string key) { return Host.FindPart(key); }
 
         internal static CamoNetPartModule Module(string key) { return CamoNetCoverage.GetModule(Part(key)); }

@@ -63,11 +63,9 @@ namespace CamoNet.Tests
         [Fact]
         public void PickerOpensPicksAndClosesAndTheBaseColourFollows()
         {
-            KspHost host = TestHost.Load(GameScenes.EDITOR);
+            KspHost host = TestHost.OpenWindow(GameScenes.EDITOR);
             CamoNetCoverage.AddNetWithSymmetry(TestHost.Part("standinTank"));
             Defaults.BaseG = 10f;
-            host.Execute("toolbar");
-            host.Frames(1);
             string log = TestHost.Log(() =>
             {
                 host.Execute("click 打开 KSP 取色器");

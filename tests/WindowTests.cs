@@ -10,14 +10,6 @@ namespace CamoNet.Tests
     {
         private static CamoNetParameters Defaults { get { return CamoNetGlobalSettings.Instance.Defaults; } }
 
-        private static KspHost OpenWindow(GameScenes scene)
-        {
-            KspHost host = TestHost.Load(scene);
-            host.Execute("toolbar");
-            host.Frames(1);
-            return host;
-        }
-
         private static void Do(string command)
         {
             TestHost.Host.Execute(command);
@@ -32,7 +24,7 @@ namespace CamoNet.Tests
         [Fact]
         public void EveryGlobalSettingCanBeChangedFromTheWindow()
         {
-            OpenWindow(GameScenes.EDITOR);
+            TestHost.OpenWindow(GameScenes.EDITOR);
             Do("set 表面投影圆半径 2.5");
             Do("set 叶子密度 123.4");
             Do("set 叶片大小倍率 1.5");
@@ -77,7 +69,7 @@ namespace CamoNet.Tests
         [Fact]
         public void TypedNumbersParseClampOrAreIgnored()
         {
-            OpenWindow(GameScenes.EDITOR);
+            TestHost.OpenWindow(GameScenes.EDITOR);
             Do("type 叶片大小倍率 abc");
             TestHost.Host.Frames(2);
             Assert.Equal(1f, Defaults.LeafScale);
@@ -92,7 +84,7 @@ namespace CamoNet.Tests
         [Fact]
         public void TilingSliderMapsPiecewiseBothWays()
         {
-            OpenWindow(GameScenes.EDITOR);
+            TestHost.OpenWindow(GameScenes.EDITOR);
             Do("set 贴图平铺 0.4");
             Assert.Equal(5.5f, Defaults.Tiling, 3);
             Do("set 贴图平铺 0.9");
@@ -105,7 +97,7 @@ namespace CamoNet.Tests
         [Fact]
         public void ChangingTheLeafShapeNormalisesTheLeafColour()
         {
-            OpenWindow(GameScenes.EDITOR);
+            TestHost.OpenWindow(GameScenes.EDITOR);
             Defaults.LeafColor = CamoNetLeafColor.GrayGreen;
             Defaults.LeafOriginalColor = true;
             Do("click 叶子形状");
@@ -120,7 +112,7 @@ namespace CamoNet.Tests
         [Fact]
         public void ABurstOfChangesReachesTheFollowingNetsOnceHalfASecondAfterTheLast()
         {
-            KspHost host = OpenWindow(GameScenes.EDITOR);
+            KspHost host = TestHost.OpenWindow(GameScenes.EDITOR);
             CamoNetCoverage.AddNetWithSymmetry(TestHost.Part("standinTank"));
             CamoNetCoverage.AddNetWithSymmetry(TestHost.Part("standinCockpit"));
             host.Execute("event standinCockpit ToggleAdjust");
@@ -150,7 +142,7 @@ namespace CamoNet.Tests
         [Fact]
         public void ClearAllAndTheCurrentPartButtons()
         {
-            KspHost host = OpenWindow(GameScenes.EDITOR);
+            KspHost host = TestHost.OpenWindow(GameScenes.EDITOR);
             Assert.False(Control("Button", "移除当前选中部件的网").Enabled);
             Assert.False(Control("Button", "取消选择部件").Enabled);
             host.Execute("click 移除当前选中部件的网");

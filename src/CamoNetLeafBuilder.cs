@@ -397,7 +397,7 @@ namespace CamoNet
             // anchor. If the tilt sinks any corner below MinimumOutsideHeight, every point, ridge
             // included, moves up by the shortfall.
             float lowestOffset = Mathf.Min(Vector3.Dot(tip - center, normal), Mathf.Min(Vector3.Dot(right - center, normal), Mathf.Min(Vector3.Dot(left - center, normal), Mathf.Min(Vector3.Dot(baseRight - center, normal), Mathf.Min(Vector3.Dot(baseLeft - center, normal), Vector3.Dot(crossingBase - center, normal))))));
-            float raise = MinimumOutsideHeight - (liftAmount + lowestOffset);
+            float raise = MinimumOutsideHeight - lowestOffset;
             if (raise > 0f)
             {
                 Vector3 raiseVector = normal * raise;

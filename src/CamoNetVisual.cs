@@ -473,8 +473,9 @@ namespace CamoNet
                 {
                     Renderer renderer = renderers[i];
                     // This renderer and everything below it, including the leaf object, are left
-                    // out of the part's highlight list.
-                    if (renderer == null || renderer.transform == transform || renderer.transform.IsChildOf(transform))
+                    // out of the part's highlight list, and so are the other pieces of a group
+                    // net, which carry the same "CamoNet_" prefix.
+                    if (renderer == null || renderer.transform == transform || renderer.transform.IsChildOf(transform) || renderer.name.StartsWith("CamoNet_", StringComparison.Ordinal))
                     {
                         continue;
                     }
@@ -527,8 +528,9 @@ namespace CamoNet
             }
             else if (meshDeformed)
             {
-                // A deformed net rebuilds its leaves from the posed vertices. Using surfaceData
-                // here would put the leaves back on the rest shape.
+                // A deformed net rebuilds its leaves from the posed vertices. RebuildSurface has
+                // just reset the mesh to the rest shape, so the pose is written back first.
+                UpdateRigidTransforms();
                 RebuildLeavesForCurrentPose();
             }
             else
@@ -812,6 +814,7 @@ namespace CamoNet
             }
             generatedMesh = mesh;
             meshFilter.sharedMesh = mesh;
+            doubleSidedGeometry = doubleSided;
             return true;
         }
 
@@ -851,10 +854,11 @@ namespace CamoNet
             // leaves beneath it.
             generatedMaterial.renderQueue = 2450;
             ApplyNetMaterial(parameters);
-            if (usingCustomShader)
+            if (usingCustomShader || !parameters.DoubleSided)
             {
-                // With the custom shader, one material covers everything. The fallback lists the
-                // material twice so that both submeshes, front and back, receive it.
+                // With the custom shader, or a single-sided net's one submesh, one material covers
+                // everything. The fallback lists the material twice so that both submeshes, front
+                // and back, receive it.
                 meshRenderer.sharedMaterials = new Material[] { generatedMaterial };
             }
             else

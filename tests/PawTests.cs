@@ -47,6 +47,11 @@ namespace CamoNet.Tests
             Assert.Null(TestHost.NetPiece(TestHost.Part("standinWing_4002"), "CamoNet_Surface"));
             Assert.False(module.netEnabled);
             Assert.Equal("添加覆盖伪装网", module.Events["ToggleCoverage"].guiName);
+
+            // A net of two renderer pieces keeps both pieces out of the part's highlight list.
+            Press("standinSolarPanel", "ToggleCoverage");
+            host.Frames(2);
+            Assert.Equal(new[] { "Hinge", "Panel" }, TestHost.Part("standinSolarPanel").HighlightRenderer.Select(r => r.name));
         }
 
         [Fact]
@@ -223,6 +228,10 @@ namespace CamoNet.Tests
             p.Density = 200f;
             int dense = CamoNetLeafBuilder.Build(surface, p, null).LeafStarts.Length;
             Assert.InRange(dense, a.LeafStarts.Length * 3, a.LeafStarts.Length * 5);
+
+            // Every corner of a tilted default-shape leaf stays at least 0.004 above a flat net.
+            var flat = new CamoNetMeshData { Vertices = new[] { Vector3.zero, Vector3.right * 2f, new Vector3(2f, 2f, 0f), Vector3.up * 2f }, Normals = Enumerable.Repeat(Vector3.forward, 4).ToArray(), Triangles = new[] { 0, 1, 2, 0, 2, 3 } };
+            Assert.InRange(CamoNetLeafBuilder.Build(flat, p, null).Vertices.Min(v => v.z), 0.00399f, 1f);
         }
     }
 }

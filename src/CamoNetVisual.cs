@@ -214,6 +214,8 @@ namespace CamoNet
                 return null;
             }
             CamoNetLog.Info("dynamic per-renderer net: part='" + part.partName + "', pieces=" + root.groupPieces.Count + ".");
+            root.lastScaleSignature = BuildScaleSignature(part);
+            root.lastMeshSignature = BuildMeshSignature(part);
             return root;
         }
 
@@ -260,10 +262,11 @@ namespace CamoNet
         private void Start()
         {
             StartCoroutine(RefreshHighlighterExclusion());
-            lastScaleSignature = BuildScaleSignature(boundPart);
+            lastScaleSignature = lastScaleSignature ?? BuildScaleSignature(boundPart);
             // These baselines let Update tell later changes apart from the shape present when the
-            // net was made.
-            lastMeshSignature = BuildMeshSignature(boundPart);
+            // net was made. A group root already took them in CreateDynamic, because a net
+            // restored hidden runs Start only when it is first shown.
+            lastMeshSignature = lastMeshSignature ?? BuildMeshSignature(boundPart);
         }
 
         private void Update()

@@ -102,6 +102,17 @@ namespace CamoNet.Tests
             Assert.InRange(net.max.y - part.max.y, 0f, 0.01f);
             Assert.InRange(part.min.x - net.min.x, 0f, 0.01f);
             Assert.Equal(2f, part.max.y, 3);
+
+            // A net loaded hidden and shown after a rescale is rebuilt too.
+            host.Execute("event standinTank ToggleNet");
+            string path = TempCraft(string.Empty);
+            host.Execute("save " + path);
+            host.LoadScene(GameScenes.FLIGHT, path);
+            host.Frames(2);
+            host.Execute("scale standinTank 3,3,3");
+            host.Execute("wait 0.52");
+            log = TestHost.Log(() => { host.Execute("event standinTank ToggleNet"); host.Execute("wait 0.52"); });
+            Assert.Contains("source scale changed; rebuilding net for 'standinTank'.", log);
         }
     }
 }

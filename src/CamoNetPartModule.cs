@@ -305,6 +305,11 @@ namespace CamoNet
             adjustOpen = !adjustOpen;
             if (adjustOpen)
             {
+                // An edit still waiting for the debounce is applied first, so it is not lost.
+                if (uiDirty)
+                {
+                    ApplyUiToParameters();
+                }
                 // Loads sliders from parameters and resets the snapshots so opening the panel is
                 // not read as an edit.
                 SyncFieldsFromParameters();

@@ -107,6 +107,14 @@ namespace CamoNet.Tests
             Assert.Equal(0.8f, TestHost.NetPiece(module.part, "CamoNet_Surface").GetComponent<MeshRenderer>().sharedMaterial.color.a, 3);
             Assert.True(TestHost.NetPiece(module.part, "CamoNet_Leaves").sharedMesh.vertexCount > leavesBefore * 2);
             Assert.False(module.useGlobalDefaults);
+
+            // Closing and reopening the panel inside the half second keeps the edit.
+            host.Execute("field standinTank uiDensity 200");
+            Press("standinTank", "ToggleAdjust");
+            Press("standinTank", "ToggleAdjust");
+            host.Execute("wait 0.6");
+            Assert.Equal(200f, module.parameters.Density);
+            Assert.Equal(200f, module.uiDensity);
         }
 
         [Fact]

@@ -432,7 +432,7 @@ namespace CamoNet
                     float v = i % 2 == 0 ? sideHalf : sideHalf * 0.58f;
                     outline.Add(m + tangent * u + siblingAxis * v);
                 }
-                AddPolygonLeaf(vertices, normals, colors, uvs, triangles, m, outline, leafNormal, normal, vertexColor, uv);
+                AddPolygonLeaf(vertices, normals, colors, uvs, triangles, m, center, outline, leafNormal, normal, vertexColor, uv);
                 leafStarts.Add(firstVertex);
                 leafCounts.Add(vertices.Count - firstVertex);
                 return;
@@ -450,7 +450,7 @@ namespace CamoNet
                 {
                     outline.Add(m + siblingAxis * (outU[i] * sideHalf) + tangent * (outV[i] * longHalf));
                 }
-                AddPolygonLeaf(vertices, normals, colors, uvs, triangles, m, outline, leafNormal, normal, vertexColor, uv);
+                AddPolygonLeaf(vertices, normals, colors, uvs, triangles, m, center, outline, leafNormal, normal, vertexColor, uv);
                 leafStarts.Add(firstVertex);
                 leafCounts.Add(vertices.Count - firstVertex);
                 return;
@@ -466,7 +466,7 @@ namespace CamoNet
                 {
                     outline.Add(m + siblingAxis * (outU[i] * sideHalf) + tangent * (outV[i] * longHalf));
                 }
-                AddPolygonLeaf(vertices, normals, colors, uvs, triangles, m, outline, leafNormal, normal, vertexColor, uv);
+                AddPolygonLeaf(vertices, normals, colors, uvs, triangles, m, center, outline, leafNormal, normal, vertexColor, uv);
                 leafStarts.Add(firstVertex);
                 leafCounts.Add(vertices.Count - firstVertex);
                 return;
@@ -484,7 +484,7 @@ namespace CamoNet
                     float scaleFactor = i % 2 == 0 ? 1f : 0.8f;
                     outline.Add(m + tangent * (Mathf.Cos(a) * longHalf * scaleFactor) + siblingAxis * (Mathf.Sin(a) * sideHalf * scaleFactor));
                 }
-                AddPolygonLeaf(vertices, normals, colors, uvs, triangles, m, outline, leafNormal, normal, vertexColor, uv);
+                AddPolygonLeaf(vertices, normals, colors, uvs, triangles, m, center, outline, leafNormal, normal, vertexColor, uv);
                 leafStarts.Add(firstVertex);
                 leafCounts.Add(vertices.Count - firstVertex);
                 return;
@@ -502,7 +502,7 @@ namespace CamoNet
                     float a = Mathf.Lerp(-1.2f, 1.2f, t);
                     outline.Add(stalk + tangent * (Mathf.Cos(a) * length * 0.95f) + siblingAxis * (Mathf.Sin(a) * width * 0.55f));
                 }
-                AddPolygonLeaf(vertices, normals, colors, uvs, triangles, stalk, outline, leafNormal, normal, vertexColor, uv);
+                AddPolygonLeaf(vertices, normals, colors, uvs, triangles, stalk, center, outline, leafNormal, normal, vertexColor, uv);
                 leafStarts.Add(firstVertex);
                 leafCounts.Add(vertices.Count - firstVertex);
                 return;
@@ -526,7 +526,7 @@ namespace CamoNet
                     float v = width * 0.5f * (i == 6 ? 0.15f : 1f);
                     outline.Add(m + tangent * u + siblingAxis * v);
                 }
-                AddPolygonLeaf(vertices, normals, colors, uvs, triangles, m, outline, leafNormal, normal, vertexColor, uv);
+                AddPolygonLeaf(vertices, normals, colors, uvs, triangles, m, center, outline, leafNormal, normal, vertexColor, uv);
                 leafStarts.Add(firstVertex);
                 leafCounts.Add(vertices.Count - firstVertex);
                 return;
@@ -554,12 +554,29 @@ namespace CamoNet
             leafStarts.Add(firstVertex); leafCounts.Add(vertices.Count - firstVertex);
         }
 
-        private static void AddPolygonLeaf(List<Vector3> vertices, List<Vector3> normals, List<Color32> colors, List<Vector2> uvs, List<int> triangles, Vector3 center, List<Vector3> outline, Vector3 leafNormal, Vector3 netNormal, Color32 vertexColor, Vector2 uv)
+        private static void AddPolygonLeaf(List<Vector3> vertices, List<Vector3> normals, List<Color32> colors, List<Vector2> uvs, List<int> triangles, Vector3 center, Vector3 surfacePoint, List<Vector3> outline, Vector3 leafNormal, Vector3 netNormal, Color32 vertexColor, Vector2 uv)
         {
             // Outlines need at least three points. On this path nothing is added.
             if (outline == null || outline.Count < 3)
             {
                 return;
+            }
+            // As with the default shape, if the tilt sinks the hub or any outline point below
+            // MinimumOutsideHeight over the surface point, the whole leaf moves up by the
+            // shortfall.
+            float lowestOffset = Vector3.Dot(center - surfacePoint, netNormal);
+            for (int i = 0; i < outline.Count; i++)
+            {
+                lowestOffset = Mathf.Min(lowestOffset, Vector3.Dot(outline[i] - surfacePoint, netNormal));
+            }
+            float raise = MinimumOutsideHeight - lowestOffset;
+            if (raise > 0f)
+            {
+                center += netNormal * raise;
+                for (int i = 0; i < outline.Count; i++)
+                {
+                    outline[i] += netNormal * raise;
+                }
             }
             // Vertex firstVertex is the centre and outline point i is firstVertex + 1 + i. The
             // triangle indices below rely on this layout.

@@ -237,9 +237,13 @@ namespace CamoNet.Tests
             int dense = CamoNetLeafBuilder.Build(surface, p, null).LeafStarts.Length;
             Assert.InRange(dense, a.LeafStarts.Length * 3, a.LeafStarts.Length * 5);
 
-            // Every corner of a tilted default-shape leaf stays at least 0.004 above a flat net.
+            // Every corner of a tilted leaf, of any shape, stays at least 0.004 above a flat net.
             var flat = new CamoNetMeshData { Vertices = new[] { Vector3.zero, Vector3.right * 2f, new Vector3(2f, 2f, 0f), Vector3.up * 2f }, Normals = Enumerable.Repeat(Vector3.forward, 4).ToArray(), Triangles = new[] { 0, 1, 2, 0, 2, 3 } };
-            Assert.InRange(CamoNetLeafBuilder.Build(flat, p, null).Vertices.Min(v => v.z), 0.00399f, 1f);
+            foreach (CamoNetLeafType type in System.Enum.GetValues(typeof(CamoNetLeafType)))
+            {
+                p.LeafType = type;
+                Assert.InRange(CamoNetLeafBuilder.Build(flat, p, null).Vertices.Min(v => v.z), 0.00399f, 1f);
+            }
         }
     }
 }

@@ -99,7 +99,7 @@ namespace CamoNet
             GameEvents.onGUIApplicationLauncherDestroyed.Add(OnApplicationLauncherDestroyed);
             GameEvents.onGameSceneLoadRequested.Add(OnGameSceneLoadRequested);
 
-            CamoNetLog.Info("CamoNet 0.1.0 addon ready (scene=" + HighLogic.LoadedScene + ").");
+            CamoNetLog.Info(CamoNetInfo.DisplayName + " " + CamoNetInfo.Version + " addon ready (scene=" + HighLogic.LoadedScene + ").");
         }
 
         private void Start()

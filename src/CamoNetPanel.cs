@@ -192,7 +192,7 @@ namespace CamoNet
 
             GUILayout.Space(6f);
             GUILayout.Label("选择", sectionStyle);
-            float selectionRadius = SliderRow("表面投影圆半径 (m)", settings.SelectionRadius, 0.1f, 5f, "0.00");
+            float selectionRadius = SliderRow("表面投影圆半径 (m)", settings.SelectionRadius, CamoNetGlobalSettings.MinSelectionRadius, CamoNetGlobalSettings.MaxSelectionRadius, "0.00");
             // A small tolerance keeps float noise from the slider from marking the settings as
             // changed every frame.
             if (Mathf.Abs(selectionRadius - settings.SelectionRadius) > 0.0001f) { settings.SelectionRadius = selectionRadius; changed = true; }
@@ -200,12 +200,12 @@ namespace CamoNet
             GUILayout.Space(6f);
             GUILayout.Label("网面", sectionStyle);
             DrawTexturePicker(defaults, ref changed);
-            float density = SliderRow("叶子密度 (片/㎡)", defaults.Density, 0f, 600f, "0");
+            float density = SliderRow("叶子密度 (片/㎡)", defaults.Density, CamoNetParameters.MinDensity, CamoNetParameters.MaxDensity, "0");
             // Rounding before the comparison means slider movement within one whole leaf does not
             // mark the settings as changed.
             density = Mathf.Round(density);
             if (Mathf.Abs(density - defaults.Density) > 0.001f) { defaults.Density = density; changed = true; }
-            float leafScale = SliderRow("叶片大小倍率", defaults.LeafScale, 0.5f, 2f, "0.00");
+            float leafScale = SliderRow("叶片大小倍率", defaults.LeafScale, CamoNetParameters.MinLeafScale, CamoNetParameters.MaxLeafScale, "0.00");
             if (Mathf.Abs(leafScale - defaults.LeafScale) > 0.0001f) { defaults.LeafScale = leafScale; changed = true; }
             DrawLeafTypePicker(defaults, ref changed);
             if (GUILayout.Button(defaults.LeafOriginalColor ? "叶片颜色：叶片原色" : "叶片颜色：跟随网", GUILayout.Height(26f)))
@@ -217,7 +217,7 @@ namespace CamoNet
             {
                 DrawLeafColorPicker(defaults, ref changed);
             }
-            float alpha = SliderRow("网面透明度", defaults.Alpha, 0f, 1f, "0.00");
+            float alpha = SliderRow("网面透明度", defaults.Alpha, CamoNetParameters.MinAlpha, CamoNetParameters.MaxAlpha, "0.00");
             if (Mathf.Abs(alpha - defaults.Alpha) > 0.0001f) { defaults.Alpha = alpha; changed = true; }
             float tiling = TilingSliderRow("贴图平铺 (m/循环)", defaults.Tiling);
             if (Mathf.Abs(tiling - defaults.Tiling) > 0.0001f) { defaults.Tiling = tiling; changed = true; }
@@ -247,10 +247,10 @@ namespace CamoNet
                     OpenNativeColorPicker(defaults);
                 }
             }
-            DrawAdjustmentSlider("色相 (°)", ref defaults.Hue, -180f, 180f, "0.0", ref changed);
-            DrawAdjustmentSlider("饱和度", ref defaults.Saturation, 0f, 3f, "0.00", ref changed);
-            DrawAdjustmentSlider("亮度", ref defaults.Brightness, 0f, 3f, "0.00", ref changed);
-            DrawAdjustmentSlider("对比度", ref defaults.Contrast, 0f, 2f, "0.00", ref changed);
+            DrawAdjustmentSlider("色相 (°)", ref defaults.Hue, CamoNetParameters.MinHue, CamoNetParameters.MaxHue, "0.0", ref changed);
+            DrawAdjustmentSlider("饱和度", ref defaults.Saturation, CamoNetParameters.MinSaturation, CamoNetParameters.MaxSaturation, "0.00", ref changed);
+            DrawAdjustmentSlider("亮度", ref defaults.Brightness, CamoNetParameters.MinBrightness, CamoNetParameters.MaxBrightness, "0.00", ref changed);
+            DrawAdjustmentSlider("对比度", ref defaults.Contrast, CamoNetParameters.MinContrast, CamoNetParameters.MaxContrast, "0.00", ref changed);
 
             GUILayout.Space(8f);
             GUILayout.Label("当前里程碑只记录覆盖状态与参数快照，不生成网面几何；几何、材质与持久化将在后续里程碑接入。", noteStyle);
@@ -400,7 +400,7 @@ namespace CamoNet
             GUILayout.Label(label, GUILayout.Width(178f));
             float slider = GUILayout.HorizontalSlider(TilingToSlider(value), 0f, 1f, GUILayout.Width(140f));
             float actual = SliderToTiling(slider);
-            actual = EditableNumber(label, actual, 1f, 50f, "0.00");
+            actual = EditableNumber(label, actual, CamoNetParameters.MinTiling, CamoNetParameters.MaxTiling, "0.00");
             GUILayout.EndHorizontal();
             return actual;
         }
@@ -413,7 +413,7 @@ namespace CamoNet
         /// </summary>
         private static float TilingToSlider(float value)
         {
-            value = Mathf.Clamp(value, 1f, 50f);
+            value = Mathf.Clamp(value, CamoNetParameters.MinTiling, CamoNetParameters.MaxTiling);
             if (value <= 10f)
             {
                 return (value - 1f) / 9f * 0.8f;

@@ -79,25 +79,25 @@ namespace CamoNet
 
         [KSPField(isPersistant = false, guiActive = false, guiActiveEditor = false,
             guiName = "叶子密度")]
-        [UI_FloatRange(minValue = 0f, maxValue = 600f, stepIncrement = 1f,
+        [UI_FloatRange(minValue = CamoNetParameters.MinDensity, maxValue = CamoNetParameters.MaxDensity, stepIncrement = 1f,
             scene = UI_Scene.All, affectSymCounterparts = UI_Scene.None)]
         public float uiDensity = 50f;
 
         [KSPField(isPersistant = false, guiActive = false, guiActiveEditor = false,
             guiName = "叶片大小倍率")]
-        [UI_FloatRange(minValue = 0.5f, maxValue = 2f, stepIncrement = 0.05f,
+        [UI_FloatRange(minValue = CamoNetParameters.MinLeafScale, maxValue = CamoNetParameters.MaxLeafScale, stepIncrement = 0.05f,
             scene = UI_Scene.All, affectSymCounterparts = UI_Scene.None)]
         public float uiLeafScale = 1f;
 
         [KSPField(isPersistant = false, guiActive = false, guiActiveEditor = false,
             guiName = "网面透明度")]
-        [UI_FloatRange(minValue = 0f, maxValue = 1f, stepIncrement = 0.01f,
+        [UI_FloatRange(minValue = CamoNetParameters.MinAlpha, maxValue = CamoNetParameters.MaxAlpha, stepIncrement = 0.01f,
             scene = UI_Scene.All, affectSymCounterparts = UI_Scene.None)]
         public float uiAlpha = 0.5f;
 
         [KSPField(isPersistant = false, guiActive = false, guiActiveEditor = false,
             guiName = "平铺 (m/循环)")]
-        [UI_FloatRange(minValue = 1f, maxValue = 50f, stepIncrement = 0.05f,
+        [UI_FloatRange(minValue = CamoNetParameters.MinTiling, maxValue = CamoNetParameters.MaxTiling, stepIncrement = 0.05f,
             scene = UI_Scene.All, affectSymCounterparts = UI_Scene.None)]
         public float uiTiling = 1f;
 
@@ -125,25 +125,25 @@ namespace CamoNet
 
         [KSPField(isPersistant = false, guiActive = false, guiActiveEditor = false,
             guiName = "色相 (°)")]
-        [UI_FloatRange(minValue = -180f, maxValue = 180f, stepIncrement = 1f,
+        [UI_FloatRange(minValue = CamoNetParameters.MinHue, maxValue = CamoNetParameters.MaxHue, stepIncrement = 1f,
             scene = UI_Scene.All, affectSymCounterparts = UI_Scene.None)]
         public float uiHue;
 
         [KSPField(isPersistant = false, guiActive = false, guiActiveEditor = false,
             guiName = "饱和度")]
-        [UI_FloatRange(minValue = 0f, maxValue = 3f, stepIncrement = 0.05f,
+        [UI_FloatRange(minValue = CamoNetParameters.MinSaturation, maxValue = CamoNetParameters.MaxSaturation, stepIncrement = 0.05f,
             scene = UI_Scene.All, affectSymCounterparts = UI_Scene.None)]
         public float uiSaturation = 1f;
 
         [KSPField(isPersistant = false, guiActive = false, guiActiveEditor = false,
             guiName = "亮度")]
-        [UI_FloatRange(minValue = 0f, maxValue = 3f, stepIncrement = 0.05f,
+        [UI_FloatRange(minValue = CamoNetParameters.MinBrightness, maxValue = CamoNetParameters.MaxBrightness, stepIncrement = 0.05f,
             scene = UI_Scene.All, affectSymCounterparts = UI_Scene.None)]
         public float uiBrightness = 1f;
 
         [KSPField(isPersistant = false, guiActive = false, guiActiveEditor = false,
             guiName = "对比度")]
-        [UI_FloatRange(minValue = 0f, maxValue = 2f, stepIncrement = 0.05f,
+        [UI_FloatRange(minValue = CamoNetParameters.MinContrast, maxValue = CamoNetParameters.MaxContrast, stepIncrement = 0.05f,
             scene = UI_Scene.All, affectSymCounterparts = UI_Scene.None)]
         public float uiContrast = 1f;
 
@@ -688,17 +688,17 @@ namespace CamoNet
 
             // These bounds mirror the UI_FloatRange limits on the matching slider fields; keep
             // both in step when changing a range.
-            changed |= ParsePrecision(inputDensity, ref lastDensityInput, ref uiDensity, 0f, 600f);
-            changed |= ParsePrecision(inputLeafScale, ref lastLeafScaleInput, ref uiLeafScale, 0.5f, 2f);
-            changed |= ParsePrecision(inputAlpha, ref lastAlphaInput, ref uiAlpha, 0f, 1f);
-            changed |= ParsePrecision(inputTiling, ref lastTilingInput, ref uiTiling, 1f, 50f);
+            changed |= ParsePrecision(inputDensity, ref lastDensityInput, ref uiDensity, CamoNetParameters.MinDensity, CamoNetParameters.MaxDensity);
+            changed |= ParsePrecision(inputLeafScale, ref lastLeafScaleInput, ref uiLeafScale, CamoNetParameters.MinLeafScale, CamoNetParameters.MaxLeafScale);
+            changed |= ParsePrecision(inputAlpha, ref lastAlphaInput, ref uiAlpha, CamoNetParameters.MinAlpha, CamoNetParameters.MaxAlpha);
+            changed |= ParsePrecision(inputTiling, ref lastTilingInput, ref uiTiling, CamoNetParameters.MinTiling, CamoNetParameters.MaxTiling);
             changed |= ParsePrecision(inputBaseR, ref lastBaseRInput, ref uiBaseR, 0f, 255f);
             changed |= ParsePrecision(inputBaseG, ref lastBaseGInput, ref uiBaseG, 0f, 255f);
             changed |= ParsePrecision(inputBaseB, ref lastBaseBInput, ref uiBaseB, 0f, 255f);
-            changed |= ParsePrecision(inputHue, ref lastHueInput, ref uiHue, -180f, 180f);
-            changed |= ParsePrecision(inputSaturation, ref lastSaturationInput, ref uiSaturation, 0f, 3f);
-            changed |= ParsePrecision(inputBrightness, ref lastBrightnessInput, ref uiBrightness, 0f, 3f);
-            changed |= ParsePrecision(inputContrast, ref lastContrastInput, ref uiContrast, 0f, 2f);
+            changed |= ParsePrecision(inputHue, ref lastHueInput, ref uiHue, CamoNetParameters.MinHue, CamoNetParameters.MaxHue);
+            changed |= ParsePrecision(inputSaturation, ref lastSaturationInput, ref uiSaturation, CamoNetParameters.MinSaturation, CamoNetParameters.MaxSaturation);
+            changed |= ParsePrecision(inputBrightness, ref lastBrightnessInput, ref uiBrightness, CamoNetParameters.MinBrightness, CamoNetParameters.MaxBrightness);
+            changed |= ParsePrecision(inputContrast, ref lastContrastInput, ref uiContrast, CamoNetParameters.MinContrast, CamoNetParameters.MaxContrast);
 
             if (changed)
             {

@@ -20,7 +20,7 @@ namespace CamoNet
             // Values are cleared before re-adding so that saving into an existing node does not
             // leave the same key twice.
             data.ClearValues();
-            data.AddValue("version", 1);
+            data.AddValue("version", CamoNetInfo.DataVersion);
             data.AddValue("enabled", true);
             data.AddValue("useGlobalDefaults", module.useGlobalDefaults);
             SaveParameters(data, module.parameters);
@@ -31,10 +31,10 @@ namespace CamoNet
             if (module == null || node == null) return false;
             var data = node.GetNode(DataNodeName);
             if (data == null) return false;
-            int version = ReadInt(data, "version", 1);
+            int version = ReadInt(data, "version", CamoNetInfo.DataVersion);
             // Newer data is still read. Unknown keys are ignored, and missing keys keep the
             // defaults from CreateDefault.
-            if (version > 1) CamoNetLog.Warn("Net data version " + version + " is newer than this build supports (" + 1 + "); known fields will be read.");
+            if (version > CamoNetInfo.DataVersion) CamoNetLog.Warn("Net data version " + version + " is newer than this build supports (" + CamoNetInfo.DataVersion + "); known fields will be read.");
             if (!ReadBool(data, "enabled", true)) return false;
             var p = CamoNetParameters.CreateDefault();
             p.TextureName = data.GetValue("texture") ?? string.Empty;

@@ -94,7 +94,7 @@ namespace CamoNet
             // Only the shader with this exact name counts as custom. Any other result uses the
             // fallback material path: alpha in the colour, a two-entry material array, and an
             // atlas for the leaves.
-            visual.usingCustomShader = shader != null && shader.name == "CamoNet/Surface";
+            visual.usingCustomShader = shader != null && shader.name == CamoNetShaderLibrary.SurfaceShaderName;
             visual.surfaceData = data;
             visual.boundPart = part;
             visual.currentParameters = parameters;
@@ -190,9 +190,9 @@ namespace CamoNet
                     // local units. At a scale of 2 it becomes 0.001 locally, and the 0.0001 floor
                     // avoids dividing by a zero scale.
                     Vector3 rendererMinimumSpacing = new Vector3(
-                        0.002f / Mathf.Max(0.0001f, Mathf.Abs(rendererScale.x)),
-                        0.002f / Mathf.Max(0.0001f, Mathf.Abs(rendererScale.y)),
-                        0.002f / Mathf.Max(0.0001f, Mathf.Abs(rendererScale.z)));
+                        CamoNetEnvelopeBuilder.Clearance / Mathf.Max(0.0001f, Mathf.Abs(rendererScale.x)),
+                        CamoNetEnvelopeBuilder.Clearance / Mathf.Max(0.0001f, Mathf.Abs(rendererScale.y)),
+                        CamoNetEnvelopeBuilder.Clearance / Mathf.Max(0.0001f, Mathf.Abs(rendererScale.z)));
                     CamoNetMeshData renderer = CamoNetEnvelopeBuilder.BuildRendererData(single, rendererMinimumSpacing, sourceMesh.Filter.transform.localToWorldMatrix);
                     CamoNetLog.Info("renderer net source '" + sourceMesh.Filter.name + "', mesh='" + sourceMesh.Mesh.name + "', part='" + (part.partInfo != null ? part.partInfo.name : part.partName) + "', scale=" + rendererScale.ToString("F3") + ", verts=" + sourceMesh.Mesh.vertexCount + ", tris=" + sourceMesh.TriangleCount);
                     if (renderer != null)
@@ -238,7 +238,7 @@ namespace CamoNet
             visual.meshRenderer.receiveShadows = false;
 
             Shader shader = CamoNetShaderLibrary.GetSurfaceShader();
-            visual.usingCustomShader = shader != null && shader.name == "CamoNet/Surface";
+            visual.usingCustomShader = shader != null && shader.name == CamoNetShaderLibrary.SurfaceShaderName;
             visual.surfaceData = data;
             visual.boundPart = part;
             visual.currentParameters = parameters;
@@ -1027,7 +1027,7 @@ namespace CamoNet
 
         private void ApplyNonUniformLeafScale(CamoNetLeafMeshData leafData)
         {
-            if (leafData == null || leafData.Vertices == null || leafData.Vertices.Length < 7)
+            if (leafData == null || leafData.Vertices == null || leafData.Vertices.Length < CamoNetLeafBuilder.VerticesPerLeaf)
             {
                 return;
             }
@@ -1095,7 +1095,7 @@ namespace CamoNet
                 return true;
             }
             Shader customShader = CamoNetShaderLibrary.GetLeafShader();
-            bool customLit = customShader != null && customShader.name == "CamoNet/Leaf";
+            bool customLit = customShader != null && customShader.name == CamoNetShaderLibrary.LeafShaderName;
             Shader shader = customShader;
             if (!customLit)
             {
@@ -1509,8 +1509,8 @@ namespace CamoNet
                     // nearest net vertex follows.
                     transform = boundPart.transform.worldToLocalMatrix * filter.transform.localToWorldMatrix * leafBindingBuildMatrices[leaf].inverse;
                 }
-                int start = leafStarts != null && leaf < leafStarts.Length ? leafStarts[leaf] : leaf * 7;
-                int count = leafCounts != null && leaf < leafCounts.Length ? leafCounts[leaf] : 7;
+                int start = leafStarts != null && leaf < leafStarts.Length ? leafStarts[leaf] : leaf * CamoNetLeafBuilder.VerticesPerLeaf;
+                int count = leafCounts != null && leaf < leafCounts.Length ? leafCounts[leaf] : CamoNetLeafBuilder.VerticesPerLeaf;
                 for (int offset = 0; offset < count; offset++)
                 {
                     int vertexIndex = start + offset;

@@ -277,14 +277,14 @@ namespace CamoNet
             // lean slightly instead of lying flat on the net.
             Vector3 leafNormal = (normal + axis0 * RandomRange(random, -TiltAmount, TiltAmount) + axis1 * RandomRange(random, -TiltAmount, TiltAmount)).normalized;
             // The random heading is re-projected onto the tilted leaf plane so tangent,
-            // siblingAxis and leafNormal stay mutually perpendicular.
+            // sideAxis and leafNormal stay mutually perpendicular.
             tangent -= leafNormal * Vector3.Dot(tangent, leafNormal);
             if (tangent.sqrMagnitude < 0.000001f)
             {
                 tangent = axis0;
             }
             tangent.Normalize();
-            Vector3 siblingAxis = Vector3.Cross(leafNormal, tangent).normalized;
+            Vector3 sideAxis = Vector3.Cross(leafNormal, tangent).normalized;
             float scale = Mathf.Clamp(parameters.LeafScale, 0.5f, 2f);
             float compensation = Mathf.Clamp(sizeCompensation, 0.05f, 20f);
             // The base length is 0.12 to 0.26, times sizeScale (0.7 for fringe), LeafScale clamped
@@ -292,9 +292,9 @@ namespace CamoNet
             // 1 gives 0.14.
             float length = RandomRange(random, MinLeafLength, MaxLeafLength) * sizeScale * scale * surfaceScale * compensation;
             float width = length * RandomRange(random, MinLeafWidthRatio, MaxLeafWidthRatio);
-            float maxBase = MinLeafLength;
+            float widestOffset = 0.12f;
             float baseOffset = -0.24f;
-            float maxTip = 0.72f;
+            float baseWidth = 0.72f;
             float tipScale = 1f;
             float sideShift = 0f;
             // Shapes not listed keep the defaults and the random width ratio. Width is recomputed
@@ -315,66 +315,66 @@ namespace CamoNet
                 case CamoNetLeafType.Fern:
                     length *= 1.25f;
                     width = length * 0.13f;
-                    maxBase = 0.38f;
+                    widestOffset = 0.38f;
                     baseOffset = -0.3f;
                     sideShift = 0.18f;
                     break;
                 case CamoNetLeafType.Round:
                     length *= 0.78f;
                     width = length * 0.95f;
-                    maxBase = 0.2f;
+                    widestOffset = 0.2f;
                     baseOffset = -0.2f;
-                    maxTip = 0.85f;
+                    baseWidth = 0.85f;
                     tipScale = 0.85f;
                     break;
                 case CamoNetLeafType.Willow:
                     length *= 1.55f;
                     width = length * 0.085f;
-                    maxBase = 0.3f;
+                    widestOffset = 0.3f;
                     baseOffset = -0.35f;
                     sideShift = 0.35f;
                     break;
                 case CamoNetLeafType.Oak:
                     width = length * 0.78f;
-                    maxBase = 0.3f;
+                    widestOffset = 0.3f;
                     baseOffset = -0.22f;
-                    maxTip = 0.62f;
+                    baseWidth = 0.62f;
                     break;
                 case CamoNetLeafType.CamoStrip:
                     length *= 1.6f;
                     width = length * 0.12f;
-                    maxBase = 0.25f;
+                    widestOffset = 0.25f;
                     baseOffset = -0.4f;
                     sideShift = 0.12f;
                     break;
                 case CamoNetLeafType.Palm:
                     length *= 1.45f;
                     width = length * 0.62f;
-                    maxBase = 0.28f;
+                    widestOffset = 0.28f;
                     baseOffset = -0.4f;
-                    maxTip = 0.3f;
+                    baseWidth = 0.3f;
                     sideShift = 0.2f;
                     break;
                 case CamoNetLeafType.Moss:
                     length *= 0.45f;
                     width = length * 0.68f;
-                    maxBase = 0.15f;
+                    widestOffset = 0.15f;
                     baseOffset = -0.2f;
                     tipScale = 0.65f;
                     break;
                 case CamoNetLeafType.Ginkgo:
                     length *= 0.95f;
                     width = length * 1.1f;
-                    maxBase = 0.62f;
+                    widestOffset = 0.62f;
                     baseOffset = 0.02f;
-                    maxTip = 0.3f;
+                    baseWidth = 0.3f;
                     tipScale = 0.55f;
                     break;
                 case CamoNetLeafType.Maple:
                     width = length * 0.92f;
-                    maxBase = 0.36f;
+                    widestOffset = 0.36f;
                     baseOffset = -0.24f;
-                    maxTip = 0.48f;
+                    baseWidth = 0.48f;
                     tipScale = 0.95f;
                     break;
             }
@@ -385,18 +385,18 @@ namespace CamoNet
             // the surface. The random part keeps overlapping leaves from sharing one height.
             float liftAmount = (Mathf.Max(MinimumOutsideHeight, SurfaceLift * Mathf.Max(0.45f, surfaceScale)) + RandomRange(random, 0f, RandomLift * Mathf.Max(0.45f, surfaceScale))) * compensation;
             Vector3 liftedCenter = center + normal * liftAmount;
-            Vector3 sideOffset = sideShift > 0f ? siblingAxis * (longHalf * sideShift) : Vector3.zero;
+            Vector3 sideOffset = sideShift > 0f ? sideAxis * (longHalf * sideShift) : Vector3.zero;
             Vector3 tip = liftedCenter + tangent * (longHalf * tipScale) + sideOffset;
-            Vector3 right = liftedCenter + tangent * (longHalf * maxBase) - siblingAxis * sideHalf + sideOffset * 0.35f;
-            Vector3 left = liftedCenter + tangent * (longHalf * maxBase) + siblingAxis * sideHalf + sideOffset * 0.35f;
-            Vector3 baseRight = liftedCenter + tangent * (longHalf * baseOffset) - siblingAxis * (sideHalf * maxTip);
-            Vector3 baseLeft = liftedCenter + tangent * (longHalf * baseOffset) + siblingAxis * (sideHalf * maxTip);
-            Vector3 crossingBase = liftedCenter - tangent * longHalf;
+            Vector3 right = liftedCenter + tangent * (longHalf * widestOffset) - sideAxis * sideHalf + sideOffset * 0.35f;
+            Vector3 left = liftedCenter + tangent * (longHalf * widestOffset) + sideAxis * sideHalf + sideOffset * 0.35f;
+            Vector3 baseRight = liftedCenter + tangent * (longHalf * baseOffset) - sideAxis * (sideHalf * baseWidth);
+            Vector3 baseLeft = liftedCenter + tangent * (longHalf * baseOffset) + sideAxis * (sideHalf * baseWidth);
+            Vector3 baseEnd = liftedCenter - tangent * longHalf;
             Vector3 ridge = liftedCenter + normal * (width * RidgeDepth) + tangent * (longHalf * 0.04f);
             // This is the lowest rim point measured along the surface normal from the unlifted
             // anchor. If the tilt sinks any corner below MinimumOutsideHeight, every point, ridge
             // included, moves up by the shortfall.
-            float lowestOffset = Mathf.Min(Vector3.Dot(tip - center, normal), Mathf.Min(Vector3.Dot(right - center, normal), Mathf.Min(Vector3.Dot(left - center, normal), Mathf.Min(Vector3.Dot(baseRight - center, normal), Mathf.Min(Vector3.Dot(baseLeft - center, normal), Vector3.Dot(crossingBase - center, normal))))));
+            float lowestOffset = Mathf.Min(Vector3.Dot(tip - center, normal), Mathf.Min(Vector3.Dot(right - center, normal), Mathf.Min(Vector3.Dot(left - center, normal), Mathf.Min(Vector3.Dot(baseRight - center, normal), Mathf.Min(Vector3.Dot(baseLeft - center, normal), Vector3.Dot(baseEnd - center, normal))))));
             float raise = MinimumOutsideHeight - lowestOffset;
             if (raise > 0f)
             {
@@ -406,7 +406,7 @@ namespace CamoNet
                 left += raiseVector;
                 baseRight += raiseVector;
                 baseLeft += raiseVector;
-                crossingBase += raiseVector;
+                baseEnd += raiseVector;
                 ridge += raiseVector;
             }
 
@@ -424,13 +424,13 @@ namespace CamoNet
                 {
                     float u = ((i / 4f) - 0.5f) * length;
                     float v = i % 2 == 0 ? sideHalf : sideHalf * 0.62f;
-                    outline.Add(m + tangent * u - siblingAxis * v);
+                    outline.Add(m + tangent * u - sideAxis * v);
                 }
                 for (int i = 4; i >= 0; i--)
                 {
                     float u = ((i / 4f) - 0.5f) * length;
                     float v = i % 2 == 0 ? sideHalf : sideHalf * 0.58f;
-                    outline.Add(m + tangent * u + siblingAxis * v);
+                    outline.Add(m + tangent * u + sideAxis * v);
                 }
                 AddPolygonLeaf(vertices, normals, colors, uvs, triangles, m, center, outline, leafNormal, normal, vertexColor, uv);
                 leafStarts.Add(firstVertex);
@@ -441,14 +441,14 @@ namespace CamoNet
             if (parameters.LeafType == CamoNetLeafType.Ginkgo)
             {
                 Vector3 m = liftedCenter;
-                // outU scales by sideHalf along siblingAxis and outV by longHalf along tangent.
+                // outU scales by sideHalf along sideAxis and outV by longHalf along tangent.
                 // Both arrays must be the same length, since outV is indexed by outU's count.
                 float[] outU = new float[] { 0.9075f, 0.9383f, 0.9692f, 1.0f, 0.9332f, 0.8355f, 0.7121f, 0.6041f, 0.5167f, 0.4447f, 0.3779f, 0.3213f, 0.2751f, 0.2288f, 0.1825f, 0.1414f, 0.1003f, 0.0591f, 0.0129f, -0.054f, -0.0848f, -0.1208f, -0.1568f, -0.1877f, -0.2288f, -0.2699f, -0.3111f, -0.3676f, -0.4242f, -0.4961f, -0.5784f, -0.6555f, -0.7686f, -0.9023f, -0.9949f, -1.0f, -0.9229f, -0.8509f, -0.8098f, -0.8046f, -0.7635f, -0.7121f, -0.6504f, -0.5835f, -0.5064f, -0.4499f, -0.3985f, -0.3573f, -0.3008f, -0.2237f, -0.1877f, -0.1311f, -0.0797f, -0.0386f, 0.0129f, 0.0643f, 0.1157f, 0.1671f, 0.2134f, 0.2596f, 0.2853f, 0.347f, 0.4139f, 0.4653f, 0.527f, 0.5733f, 0.6195f, 0.6658f, 0.7224f, 0.7481f, 0.8355f, 0.8406f };
                 float[] outV = new float[] { 0.2956f, 0.2134f, 0.126f, 0.0334f, -0.0386f, -0.0848f, -0.1054f, -0.1157f, -0.126f, -0.1362f, -0.1414f, -0.1465f, -0.1568f, -0.1671f, -0.1722f, -0.1877f, -0.1979f, -0.2237f, -0.8766f, -0.4807f, -0.2699f, -0.1979f, -0.1671f, -0.1362f, -0.126f, -0.1054f, -0.09f, -0.0848f, -0.0694f, -0.0591f, -0.0437f, -0.0129f, 0.0129f, 0.054f, 0.1208f, 0.2082f, 0.2956f, 0.3728f, 0.4396f, 0.5167f, 0.5784f, 0.635f, 0.6812f, 0.7172f, 0.7326f, 0.7584f, 0.7841f, 0.8252f, 0.8406f, 0.8046f, 0.8406f, 0.8406f, 0.8406f, 0.8663f, 0.8715f, 0.8663f, 0.8766f, 0.8663f, 0.8509f, 0.8252f, 0.7686f, 0.7738f, 0.7738f, 0.7532f, 0.7275f, 0.6864f, 0.6452f, 0.599f, 0.5527f, 0.491f, 0.4396f, 0.3676f };
                 List<Vector3> outline = new List<Vector3>(outU.Length);
                 for (int i = 0; i < outU.Length; i++)
                 {
-                    outline.Add(m + siblingAxis * (outU[i] * sideHalf) + tangent * (outV[i] * longHalf));
+                    outline.Add(m + sideAxis * (outU[i] * sideHalf) + tangent * (outV[i] * longHalf));
                 }
                 AddPolygonLeaf(vertices, normals, colors, uvs, triangles, m, center, outline, leafNormal, normal, vertexColor, uv);
                 leafStarts.Add(firstVertex);
@@ -464,7 +464,7 @@ namespace CamoNet
                 List<Vector3> outline = new List<Vector3>(outU.Length);
                 for (int i = 0; i < outU.Length; i++)
                 {
-                    outline.Add(m + siblingAxis * (outU[i] * sideHalf) + tangent * (outV[i] * longHalf));
+                    outline.Add(m + sideAxis * (outU[i] * sideHalf) + tangent * (outV[i] * longHalf));
                 }
                 AddPolygonLeaf(vertices, normals, colors, uvs, triangles, m, center, outline, leafNormal, normal, vertexColor, uv);
                 leafStarts.Add(firstVertex);
@@ -482,7 +482,7 @@ namespace CamoNet
                     // rim.
                     float a = (i / 12f) * Mathf.PI * 2f;
                     float scaleFactor = i % 2 == 0 ? 1f : 0.8f;
-                    outline.Add(m + tangent * (Mathf.Cos(a) * longHalf * scaleFactor) + siblingAxis * (Mathf.Sin(a) * sideHalf * scaleFactor));
+                    outline.Add(m + tangent * (Mathf.Cos(a) * longHalf * scaleFactor) + sideAxis * (Mathf.Sin(a) * sideHalf * scaleFactor));
                 }
                 AddPolygonLeaf(vertices, normals, colors, uvs, triangles, m, center, outline, leafNormal, normal, vertexColor, uv);
                 leafStarts.Add(firstVertex);
@@ -500,7 +500,7 @@ namespace CamoNet
                 {
                     float t = i / 12f;
                     float a = Mathf.Lerp(-1.2f, 1.2f, t);
-                    outline.Add(stalk + tangent * (Mathf.Cos(a) * length * 0.95f) + siblingAxis * (Mathf.Sin(a) * width * 0.55f));
+                    outline.Add(stalk + tangent * (Mathf.Cos(a) * length * 0.95f) + sideAxis * (Mathf.Sin(a) * width * 0.55f));
                 }
                 AddPolygonLeaf(vertices, normals, colors, uvs, triangles, stalk, center, outline, leafNormal, normal, vertexColor, uv);
                 leafStarts.Add(firstVertex);
@@ -518,13 +518,13 @@ namespace CamoNet
                     // The last point on each side (i == 6) narrows to 0.15 of the half-width,
                     // giving a pointed end.
                     float v = width * 0.5f * (i == 6 ? 0.15f : 1f);
-                    outline.Add(m + tangent * u - siblingAxis * v);
+                    outline.Add(m + tangent * u - sideAxis * v);
                 }
                 for (int i = 6; i >= 0; i--)
                 {
                     float u = ((i / 6f) - 0.5f) * length;
                     float v = width * 0.5f * (i == 6 ? 0.15f : 1f);
-                    outline.Add(m + tangent * u + siblingAxis * v);
+                    outline.Add(m + tangent * u + sideAxis * v);
                 }
                 AddPolygonLeaf(vertices, normals, colors, uvs, triangles, m, center, outline, leafNormal, normal, vertexColor, uv);
                 leafStarts.Add(firstVertex);
@@ -532,13 +532,13 @@ namespace CamoNet
                 return;
             }
 
-            // The rim order is tip, left, baseLeft, crossingBase, baseRight, right. The ridge at
+            // The rim order is tip, left, baseLeft, baseEnd, baseRight, right. The ridge at
             // index 6 is the hub of a six-triangle fan and sits width × 0.34 above the centre, so
             // the leaf is tented.
             AddLeafVertex(vertices, normals, colors, uvs, tip, leafNormal, normal, liftedCenter, vertexColor, uv);
             AddLeafVertex(vertices, normals, colors, uvs, left, leafNormal, normal, liftedCenter, vertexColor, uv);
             AddLeafVertex(vertices, normals, colors, uvs, baseLeft, leafNormal, normal, liftedCenter, vertexColor, uv);
-            AddLeafVertex(vertices, normals, colors, uvs, crossingBase, leafNormal, normal, liftedCenter, vertexColor, uv);
+            AddLeafVertex(vertices, normals, colors, uvs, baseEnd, leafNormal, normal, liftedCenter, vertexColor, uv);
             AddLeafVertex(vertices, normals, colors, uvs, baseRight, leafNormal, normal, liftedCenter, vertexColor, uv);
             AddLeafVertex(vertices, normals, colors, uvs, right, leafNormal, normal, liftedCenter, vertexColor, uv);
             // The ridge takes the plain leaf normal without the radial blend that AddLeafVertex
@@ -689,13 +689,13 @@ namespace CamoNet
 
         private static bool PointInTriangle(Vector2 p, Vector2 a, Vector2 b, Vector2 c)
         {
-            float uv = Cross2(a, b, p);
-            float um = Cross2(b, c, p);
-            float ur = Cross2(c, a, p);
+            float edgeAB = Cross2(a, b, p);
+            float edgeBC = Cross2(b, c, p);
+            float edgeCA = Cross2(c, a, p);
             // Points on an edge, within 1e-7, count as inside. An ear with another outline point
             // lying on it is therefore rejected.
-            bool negative = uv < -0.0000001f || um < -0.0000001f || ur < -0.0000001f;
-            bool positive = uv > 0.0000001f || um > 0.0000001f || ur > 0.0000001f;
+            bool negative = edgeAB < -0.0000001f || edgeBC < -0.0000001f || edgeCA < -0.0000001f;
+            bool positive = edgeAB > 0.0000001f || edgeBC > 0.0000001f || edgeCA > 0.0000001f;
             return !(negative && positive);
         }
 

@@ -69,18 +69,18 @@ namespace CamoNet
             // Otherwise the whole loop is dropped rather than kept partly mapped.
             for (int i = 0; i < source.OpenBoundaryLoops.Count; i++)
             {
-                int[] source0 = source.OpenBoundaryLoops[i];
-                var mapped = new int[source0.Length];
+                int[] sourceLoop = source.OpenBoundaryLoops[i];
+                var mapped = new int[sourceLoop.Length];
                 bool complete = true;
-                for (int j = 0; j < source0.Length; j++)
+                for (int j = 0; j < sourceLoop.Length; j++)
                 {
-                    int firstTriangleCopy;
-                    if (!firstOutput.TryGetValue(source0[j], out firstTriangleCopy))
+                    int firstCopy;
+                    if (!firstOutput.TryGetValue(sourceLoop[j], out firstCopy))
                     {
                         complete = false;
                         break;
                     }
-                    mapped[j] = firstTriangleCopy;
+                    mapped[j] = firstCopy;
                 }
                 if (complete) output.OpenBoundaryLoops.Add(mapped);
             }
@@ -235,18 +235,18 @@ namespace CamoNet
             };
             for (int i = 0; i < source.OpenBoundaryLoops.Count; i++)
             {
-                int[] source0 = source.OpenBoundaryLoops[i];
-                var mapped = new int[source0.Length];
+                int[] sourceLoop = source.OpenBoundaryLoops[i];
+                var mapped = new int[sourceLoop.Length];
                 bool complete = true;
-                for (int j = 0; j < source0.Length; j++)
+                for (int j = 0; j < sourceLoop.Length; j++)
                 {
-                    int firstTopologyCopy;
-                    if (!firstOutput.TryGetValue(source0[j], out firstTopologyCopy))
+                    int firstCopy;
+                    if (!firstOutput.TryGetValue(sourceLoop[j], out firstCopy))
                     {
                         complete = false;
                         break;
                     }
-                    mapped[j] = firstTopologyCopy;
+                    mapped[j] = firstCopy;
                 }
                 if (complete) output.OpenBoundaryLoops.Add(mapped);
             }
@@ -643,8 +643,8 @@ namespace CamoNet
             if (part.symmetryCounterparts == null) return;
             for (int i = 0; i < part.symmetryCounterparts.Count; i++)
             {
-                Part duplicate = part.symmetryCounterparts[i];
-                if (duplicate != null && !output.Contains(duplicate)) output.Add(duplicate);
+                Part counterpart = part.symmetryCounterparts[i];
+                if (counterpart != null && !output.Contains(counterpart)) output.Add(counterpart);
             }
         }
 

@@ -105,14 +105,14 @@ namespace CamoNet
             ComputeRobustEnvelope(source.Vertices, out envelopeCentre, out envelopeRadius);
             // With radius 1.0 the limit is 1.55 and its square is 2.4025. The 0.05 term still
             // leaves room on tiny parts whose radius sits at the 0.02 floor.
-            var weldThreshold = envelopeRadius * 1.5f + 0.05f;
-            var weldSqr = weldThreshold * weldThreshold;
+            var outlierLimit = envelopeRadius * 1.5f + 0.05f;
+            var outlierLimitSqr = outlierLimit * outlierLimit;
 
             // Edges longer than this mark a stretched, broken triangle.
-            var planarTolerance = Mathf.Max(0.5f, envelopeRadius * 3f);
+            var maxEdgeLength = Mathf.Max(0.5f, envelopeRadius * 3f);
             // Radius 0.1 gives max(0.5, 0.3) = 0.5, and radius 2 gives 6, so small parts never get
             // a limit below half a unit.
-            var planarToleranceSqr = planarTolerance * planarTolerance;
+            var maxEdgeLengthSqr = maxEdgeLength * maxEdgeLength;
 
             var skipped = 0;
             var flipped = 0;
@@ -136,21 +136,21 @@ namespace CamoNet
                 if (sourceFaceNormal.sqrMagnitude > 1e-10f && Vector3.Dot(area2, sourceFaceNormal) < 0f)
                 {
                     // Winding disagrees with the source normals: swap two corners.
-                    var flippedV = b;
+                    var swap = b;
                     b = c;
-                    c = flippedV;
+                    c = swap;
                     pb = source.Vertices[b];
                     pc = source.Vertices[c];
                     area2 = Vector3.Cross(pb - pa, pc - pa);
                     flipped++;
                 }
 
-                var tooFar = (pa - envelopeCentre).sqrMagnitude > weldSqr
-                    || (pb - envelopeCentre).sqrMagnitude > weldSqr
-                    || (pc - envelopeCentre).sqrMagnitude > weldSqr
-                    || (pb - pa).sqrMagnitude > planarToleranceSqr
-                    || (pc - pb).sqrMagnitude > planarToleranceSqr
-                    || (pa - pc).sqrMagnitude > planarToleranceSqr;
+                var tooFar = (pa - envelopeCentre).sqrMagnitude > outlierLimitSqr
+                    || (pb - envelopeCentre).sqrMagnitude > outlierLimitSqr
+                    || (pc - envelopeCentre).sqrMagnitude > outlierLimitSqr
+                    || (pb - pa).sqrMagnitude > maxEdgeLengthSqr
+                    || (pc - pb).sqrMagnitude > maxEdgeLengthSqr
+                    || (pa - pc).sqrMagnitude > maxEdgeLengthSqr;
                 if (tooFar)
                 {
                     skipped++;
@@ -597,12 +597,12 @@ namespace CamoNet
             builder.Append("net-geometry-v").Append(1).Append('|');
             builder.Append(part.partName ?? part.name).Append('|');
             var root = GetRootTransform(part);
-            var widthMatrix = root != null
+            var partToRoot = root != null
                 ? root.worldToLocalMatrix * part.transform.localToWorldMatrix
                 : part.transform.localToWorldMatrix;
-            AppendMatrix(builder, widthMatrix);
+            AppendMatrix(builder, partToRoot);
 
-            var leafKeys = new System.Collections.Generic.List<string>();
+            var meshKeys = new System.Collections.Generic.List<string>();
             foreach (var filter in part.GetComponentsInChildren<MeshFilter>(true))
             {
                 // The net's own meshes are left out so that adding the net does not change the key
@@ -622,13 +622,13 @@ namespace CamoNet
                 if (mesh.isReadable)
                     try { triangles = mesh.triangles.Length; } catch (Exception) { triangles = -1; }
                 var matrix = part.transform.worldToLocalMatrix * filter.transform.localToWorldMatrix;
-                leafKeys.Add((filter.name ?? string.Empty) + "|" + (mesh.name ?? string.Empty) + "|" + mesh.vertexCount + "|" + triangles + "|" + MatrixToString(matrix));
+                meshKeys.Add((filter.name ?? string.Empty) + "|" + (mesh.name ?? string.Empty) + "|" + mesh.vertexCount + "|" + triangles + "|" + MatrixToString(matrix));
             }
             // Sorting keeps the key independent of the order in which components are returned.
-            leafKeys.Sort(StringComparer.Ordinal);
+            meshKeys.Sort(StringComparer.Ordinal);
             builder.Append("meshes:");
-            for (var i = 0; i < leafKeys.Count; i++)
-                builder.Append(leafKeys[i]).Append(';');
+            for (var i = 0; i < meshKeys.Count; i++)
+                builder.Append(meshKeys[i]).Append(';');
 
             // Every scene part's pose is part of the key, so moving any part misses the cache for
             // all parts.

@@ -406,7 +406,7 @@ namespace CamoNet
             }
 
             int applied = 0;
-            int creatednew = 0;
+            int createdNew = 0;
             for (int i = 0; i < group.Count; i++)
             {
                 Part sibling = group[i];
@@ -429,7 +429,7 @@ namespace CamoNet
                     {
                         continue; // 被禁用或没有渲染目标。
                     }
-                    creatednew++;
+                    createdNew++;
                 }
 
                 if (module.parameters == null)
@@ -457,9 +457,9 @@ namespace CamoNet
             }
 
             string msg = "CamoNet：已把当前网参数应用到 " + applied + " 个对称部件";
-            if (creatednew > 0)
+            if (createdNew > 0)
             {
-                msg += "（其中 " + creatednew + " 个新建网）";
+                msg += "（其中 " + createdNew + " 个新建网）";
             }
             msg += "。";
             ScreenMessages.PostScreenMessage(msg, 3f, ScreenMessageStyle.UPPER_CENTER);

@@ -88,7 +88,7 @@ namespace CamoNet
                 CamoNetLog.Warn("Could not sample texture '" + texture.name + "': " + ex.Message);
                 // A failure is cached as white so the texture is not read back again on every
                 // sample. This call returns null, and Sample yields white.
-                cacheWhite(texture);
+                CacheWhite(texture);
                 return null;
             }
             // An empty read is stored as a 1x1 white texture.
@@ -114,7 +114,7 @@ namespace CamoNet
             return sampled;
         }
 
-        private static void cacheWhite(Texture2D texture)
+        private static void CacheWhite(Texture2D texture)
         {
             if (texture == null)
             {

@@ -182,8 +182,8 @@ namespace CamoNet
                     // Capture returned geometry in part space. This matrix moves it into the
                     // renderer's own space, because each piece is parented to that renderer and
                     // must follow it.
-                    Matrix4x4 partLocal = sourceMesh.Filter.transform.worldToLocalMatrix * part.transform.localToWorldMatrix;
-                    single = CamoNetPartMesh.Transform(single, partLocal);
+                    Matrix4x4 partToRenderer = sourceMesh.Filter.transform.worldToLocalMatrix * part.transform.localToWorldMatrix;
+                    single = CamoNetPartMesh.Transform(single, partToRenderer);
 
                     Vector3 rendererScale = sourceMesh.Filter.transform.lossyScale;
                     // The minimum spacing of 0.002 world units is converted to the renderer's
@@ -193,14 +193,14 @@ namespace CamoNet
                         CamoNetEnvelopeBuilder.Clearance / Mathf.Max(0.0001f, Mathf.Abs(rendererScale.x)),
                         CamoNetEnvelopeBuilder.Clearance / Mathf.Max(0.0001f, Mathf.Abs(rendererScale.y)),
                         CamoNetEnvelopeBuilder.Clearance / Mathf.Max(0.0001f, Mathf.Abs(rendererScale.z)));
-                    CamoNetMeshData renderer = CamoNetEnvelopeBuilder.BuildRendererData(single, rendererMinimumSpacing, sourceMesh.Filter.transform.localToWorldMatrix);
+                    CamoNetMeshData rendererData = CamoNetEnvelopeBuilder.BuildRendererData(single, rendererMinimumSpacing, sourceMesh.Filter.transform.localToWorldMatrix);
                     CamoNetLog.Info("renderer net source '" + sourceMesh.Filter.name + "', mesh='" + sourceMesh.Mesh.name + "', part='" + (part.partInfo != null ? part.partInfo.name : part.partName) + "', scale=" + rendererScale.ToString("F3") + ", verts=" + sourceMesh.Mesh.vertexCount + ", tris=" + sourceMesh.TriangleCount);
-                    if (renderer != null)
+                    if (rendererData != null)
                     {
                         // Pieces are parented to the renderer transform, not to the root. They
                         // therefore move with animated parts on their own, and the root has to
                         // reach them explicitly for visibility, parameters and teardown.
-                        CamoNetVisual piece = CreatePiece(part, sourceMesh.Filter.transform, renderer, parameters);
+                        CamoNetVisual piece = CreatePiece(part, sourceMesh.Filter.transform, rendererData, parameters);
                         if (piece != null)
                         {
                             root.groupPieces.Add(piece);
@@ -1279,7 +1279,7 @@ namespace CamoNet
             // Every posed source vertex remembers the renderer MeshFilter that
             // produced it.
             MeshFilter[] sourceFilters = new MeshFilter[source.Vertices.Length];
-            Matrix4x4[] inverseSourceBinds = new Matrix4x4[source.Vertices.Length];
+            Matrix4x4[] sourceBuildMatrices = new Matrix4x4[source.Vertices.Length];
             for (int sourceIndex = 0; sourceIndex < source.Sources.Count; sourceIndex++)
             {
                 CamoNetSourceMesh info = source.Sources[sourceIndex];
@@ -1289,7 +1289,7 @@ namespace CamoNet
                     if (index >= 0 && index < sourceFilters.Length)
                     {
                         sourceFilters[index] = info.Filter;
-                        inverseSourceBinds[index] = info.ToSpace;
+                        sourceBuildMatrices[index] = info.ToSpace;
                     }
                 }
             }
@@ -1309,12 +1309,12 @@ namespace CamoNet
                 bucket.Add(index);
             }
 
-            int branded = surfaceData.Vertices.Length;
-            bindingFilters = new MeshFilter[branded];
-            bindingBuildMatrices = new Matrix4x4[branded];
+            int frontCount = surfaceData.Vertices.Length;
+            bindingFilters = new MeshFilter[frontCount];
+            bindingBuildMatrices = new Matrix4x4[frontCount];
             baseFrontPositions = (Vector3[])surfaceData.Vertices.Clone();
             baseFrontNormals = (Vector3[])surfaceData.Normals.Clone();
-            for (int bi = 0; bi < branded; bi++)
+            for (int bi = 0; bi < frontCount; bi++)
             {
                 Vector3 point = surfaceData.Vertices[bi];
                 Vector3Int center = Cell(point, 0.1f);
@@ -1371,11 +1371,11 @@ namespace CamoNet
                 if (best >= 0)
                 {
                     bindingFilters[bi] = sourceFilters[best];
-                    bindingBuildMatrices[bi] = inverseSourceBinds[best];
+                    bindingBuildMatrices[bi] = sourceBuildMatrices[best];
                 }
             }
             dynamicBindingsReady = true;
-            CamoNetLog.Info("dynamic bindings prepared for '" + boundPart.partName + "': " + branded + " net vertices.");
+            CamoNetLog.Info("dynamic bindings prepared for '" + boundPart.partName + "': " + frontCount + " net vertices.");
             return true;
         }
 
@@ -1390,11 +1390,11 @@ namespace CamoNet
                 return false;
             }
 
-            int branded = surfaceData.Vertices.Length;
+            int frontCount = surfaceData.Vertices.Length;
             Dictionary<int, Matrix4x4> posedMatrices = new Dictionary<int, Matrix4x4>();
             Dictionary<int, bool> changes = new Dictionary<int, bool>();
             bool changed = false;
-            for (int bi = 0; bi < branded; bi++)
+            for (int bi = 0; bi < frontCount; bi++)
             {
                 MeshFilter filter = bindingFilters[bi];
                 if (filter == null)
@@ -1427,7 +1427,7 @@ namespace CamoNet
                 return false;
             }
 
-            int vertexCount = doubleSidedGeometry ? branded * 2 : branded;
+            int vertexCount = doubleSidedGeometry ? frontCount * 2 : frontCount;
             // The work buffers are kept between frames and are reallocated only when the vertex
             // count changes.
             if (dynamicVertexBuffer == null || dynamicVertexBuffer.Length != vertexCount)
@@ -1437,7 +1437,7 @@ namespace CamoNet
             }
             Vector3[] vertices = dynamicVertexBuffer;
             Vector3[] normals = dynamicNormalBuffer;
-            for (int i = 0; i < branded; i++)
+            for (int i = 0; i < frontCount; i++)
             {
                 Vector3 baseVertex = baseFrontPositions[i];
                 Vector3 baseNormal = baseFrontNormals[i];
@@ -1456,10 +1456,10 @@ namespace CamoNet
             // flipped normals laid out by BuildMesh stay in step with the moved front.
             if (doubleSidedGeometry)
             {
-                for (int i = 0; i < branded; i++)
+                for (int i = 0; i < frontCount; i++)
                 {
-                    vertices[branded + i] = vertices[i];
-                    normals[branded + i] = -normals[i];
+                    vertices[frontCount + i] = vertices[i];
+                    normals[frontCount + i] = -normals[i];
                 }
             }
 
@@ -1539,15 +1539,15 @@ namespace CamoNet
                 return false;
             }
             int leafCount = leafStarts.Length;
-            int branded = surfaceData.Vertices.Length;
-            if (generatedMesh == null || generatedMesh.vertexCount < branded)
+            int frontCount = surfaceData.Vertices.Length;
+            if (generatedMesh == null || generatedMesh.vertexCount < frontCount)
             {
                 return false;
             }
 
             Vector3[] frontVertices = generatedMesh.vertices;
-            Dictionary<Vector3Int, List<int>> cells = new Dictionary<Vector3Int, List<int>>(branded);
-            for (int index = 0; index < branded; index++)
+            Dictionary<Vector3Int, List<int>> cells = new Dictionary<Vector3Int, List<int>>(frontCount);
+            for (int index = 0; index < frontCount; index++)
             {
                 // Only net vertices that are bound to a renderer are candidates, so every leaf
                 // that finds a vertex also inherits a filter to follow.
@@ -1616,7 +1616,7 @@ namespace CamoNet
                 }
                 if (best < 0)
                 {
-                    for (int candidate = 0; candidate < branded; candidate++)
+                    for (int candidate = 0; candidate < frontCount; candidate++)
                     {
                         if (bindingFilters[candidate] == null)
                         {

@@ -242,8 +242,7 @@ namespace CamoNet
                 // becomes 0.125 s.
                 float interval = distance > MidDistance ? MidInterval : (controller.Mode == CamoNetDynamicMode.Incremental ? IncrementalNearInterval : RebuildNearInterval);
                 if (simplified) interval *= 1.25f; controller.NextCheckAt = now + interval;
-                bool currentSimplified = simplified || modules.Count > SimplifiedNetCount;
-                controller.Tick(now, currentSimplified); processed++;
+                controller.Tick(now, simplified); processed++;
                 // The budget is checked after each tick, so one slow tick can run past 5 ms. Nets
                 // not reached wait for a later scan.
                 if ((Time.realtimeSinceStartup - start) > BudgetSeconds) break;

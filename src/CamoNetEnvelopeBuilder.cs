@@ -602,7 +602,7 @@ namespace CamoNet
                 : part.transform.localToWorldMatrix;
             AppendMatrix(builder, partToRoot);
 
-            var meshKeys = new System.Collections.Generic.List<string>();
+            var meshKeys = new List<string>();
             foreach (var filter in part.GetComponentsInChildren<MeshFilter>(true))
             {
                 // The net's own meshes are left out so that adding the net does not change the key
@@ -633,7 +633,7 @@ namespace CamoNet
             // Every scene part's pose is part of the key, so moving any part misses the cache for
             // all parts.
             var parts = CamoNetCoverage.GetSceneParts();
-            var layoutKeys = new System.Collections.Generic.List<string>(parts.Count);
+            var layoutKeys = new List<string>(parts.Count);
             for (var i = 0; i < parts.Count; i++)
             {
                 var other = parts[i];

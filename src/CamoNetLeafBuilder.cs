@@ -418,21 +418,20 @@ namespace CamoNet
             // other. Alternating full and narrowed half-widths give a notched edge.
             if (parameters.LeafType == CamoNetLeafType.CamoStrip)
             {
-                Vector3 m = liftedCenter;
                 List<Vector3> outline = new List<Vector3>(10);
                 for (int i = 0; i < 5; i++)
                 {
                     float u = ((i / 4f) - 0.5f) * length;
                     float v = i % 2 == 0 ? sideHalf : sideHalf * 0.62f;
-                    outline.Add(m + tangent * u - sideAxis * v);
+                    outline.Add(liftedCenter + tangent * u - sideAxis * v);
                 }
                 for (int i = 4; i >= 0; i--)
                 {
                     float u = ((i / 4f) - 0.5f) * length;
                     float v = i % 2 == 0 ? sideHalf : sideHalf * 0.58f;
-                    outline.Add(m + tangent * u + sideAxis * v);
+                    outline.Add(liftedCenter + tangent * u + sideAxis * v);
                 }
-                AddPolygonLeaf(vertices, normals, colors, uvs, triangles, m, center, outline, leafNormal, normal, vertexColor, uv);
+                AddPolygonLeaf(vertices, normals, colors, uvs, triangles, liftedCenter, center, outline, leafNormal, normal, vertexColor, uv);
                 leafStarts.Add(firstVertex);
                 leafCounts.Add(vertices.Count - firstVertex);
                 return;
@@ -440,7 +439,6 @@ namespace CamoNet
 
             if (parameters.LeafType == CamoNetLeafType.Ginkgo)
             {
-                Vector3 m = liftedCenter;
                 // outU scales by sideHalf along sideAxis and outV by longHalf along tangent.
                 // Both arrays must be the same length, since outV is indexed by outU's count.
                 float[] outU = new float[] { 0.9075f, 0.9383f, 0.9692f, 1.0f, 0.9332f, 0.8355f, 0.7121f, 0.6041f, 0.5167f, 0.4447f, 0.3779f, 0.3213f, 0.2751f, 0.2288f, 0.1825f, 0.1414f, 0.1003f, 0.0591f, 0.0129f, -0.054f, -0.0848f, -0.1208f, -0.1568f, -0.1877f, -0.2288f, -0.2699f, -0.3111f, -0.3676f, -0.4242f, -0.4961f, -0.5784f, -0.6555f, -0.7686f, -0.9023f, -0.9949f, -1.0f, -0.9229f, -0.8509f, -0.8098f, -0.8046f, -0.7635f, -0.7121f, -0.6504f, -0.5835f, -0.5064f, -0.4499f, -0.3985f, -0.3573f, -0.3008f, -0.2237f, -0.1877f, -0.1311f, -0.0797f, -0.0386f, 0.0129f, 0.0643f, 0.1157f, 0.1671f, 0.2134f, 0.2596f, 0.2853f, 0.347f, 0.4139f, 0.4653f, 0.527f, 0.5733f, 0.6195f, 0.6658f, 0.7224f, 0.7481f, 0.8355f, 0.8406f };
@@ -448,9 +446,9 @@ namespace CamoNet
                 List<Vector3> outline = new List<Vector3>(outU.Length);
                 for (int i = 0; i < outU.Length; i++)
                 {
-                    outline.Add(m + sideAxis * (outU[i] * sideHalf) + tangent * (outV[i] * longHalf));
+                    outline.Add(liftedCenter + sideAxis * (outU[i] * sideHalf) + tangent * (outV[i] * longHalf));
                 }
-                AddPolygonLeaf(vertices, normals, colors, uvs, triangles, m, center, outline, leafNormal, normal, vertexColor, uv);
+                AddPolygonLeaf(vertices, normals, colors, uvs, triangles, liftedCenter, center, outline, leafNormal, normal, vertexColor, uv);
                 leafStarts.Add(firstVertex);
                 leafCounts.Add(vertices.Count - firstVertex);
                 return;
@@ -458,15 +456,14 @@ namespace CamoNet
 
             if (parameters.LeafType == CamoNetLeafType.Maple)
             {
-                Vector3 m = liftedCenter;
                 float[] outU = new float[] { 0.9539f, 0.8553f, 0.7697f, 0.6974f, 1f, 0.9342f, 0.8487f, 0.7434f, 0.6579f, 0.5987f, 0.5066f, 0.4276f, 0.4013f, 0.3224f, 0.2303f, 0.1645f, 0.1053f, 0.0461f, -0.0066f, -0.0592f, -0.1118f, -0.1776f, -0.2434f, -0.3158f, -0.4013f, -0.4276f, -0.5f, -0.5987f, -0.6842f, -0.7829f, -0.8816f, -1.0f, -0.6776f, -0.7632f, -0.8158f, -0.9211f, -0.9474f, -0.8816f, -0.9276f, -0.9211f, -0.9605f, -0.9803f, -0.4079f, -0.5066f, -0.5395f, -0.5658f, -0.4474f, -0.3487f, -0.2829f, -0.2961f, -0.2961f, -0.2171f, -0.1579f, -0.0921f, -0.0066f, 0.0724f, 0.1316f, 0.2039f, 0.2237f, 0.2237f, 0.2961f, 0.375f, 0.4605f, 0.5592f, 0.4737f, 0.3947f, 0.8553f, 0.8487f, 0.8421f, 0.875f, 0.8289f, 0.7961f };
                 float[] outV = new float[] { -0.1645f, -0.2368f, -0.2961f, -0.3487f, -0.5263f, -0.5987f, -0.6579f, -0.6842f, -0.7171f, -0.7632f, -0.7763f, -0.7829f, -0.875f, -0.8618f, -0.8224f, -0.7961f, -0.7829f, -0.7632f, -0.7566f, -0.7434f, -0.7566f, -0.7829f, -0.8026f, -0.8224f, -0.8421f, -0.7632f, -0.7434f, -0.75f, -0.7303f, -0.7039f, -0.6645f, -0.625f, -0.4013f, -0.3618f, -0.3026f, -0.2434f, -0.1645f, -0.0855f, -0.0f, 0.0855f, 0.1842f, 0.2895f, 0.0658f, 0.1908f, 0.2895f, 0.3947f, 0.3618f, 0.3289f, 0.3158f, 0.4605f, 0.6382f, 0.6184f, 0.6908f, 0.8355f, 0.875f, 0.7566f, 0.625f, 0.6382f, 0.4803f, 0.3421f, 0.3618f, 0.3882f, 0.3947f, 0.4079f, 0.2434f, 0.1184f, 0.3355f, 0.2368f, 0.1447f, 0.0724f, -0.0132f, -0.0921f };
                 List<Vector3> outline = new List<Vector3>(outU.Length);
                 for (int i = 0; i < outU.Length; i++)
                 {
-                    outline.Add(m + sideAxis * (outU[i] * sideHalf) + tangent * (outV[i] * longHalf));
+                    outline.Add(liftedCenter + sideAxis * (outU[i] * sideHalf) + tangent * (outV[i] * longHalf));
                 }
-                AddPolygonLeaf(vertices, normals, colors, uvs, triangles, m, center, outline, leafNormal, normal, vertexColor, uv);
+                AddPolygonLeaf(vertices, normals, colors, uvs, triangles, liftedCenter, center, outline, leafNormal, normal, vertexColor, uv);
                 leafStarts.Add(firstVertex);
                 leafCounts.Add(vertices.Count - firstVertex);
                 return;
@@ -474,7 +471,6 @@ namespace CamoNet
 
             if (parameters.LeafType == CamoNetLeafType.Oak)
             {
-                Vector3 m = liftedCenter;
                 List<Vector3> outline = new List<Vector3>(12);
                 for (int i = 0; i < 12; i++)
                 {
@@ -482,9 +478,9 @@ namespace CamoNet
                     // rim.
                     float a = (i / 12f) * Mathf.PI * 2f;
                     float scaleFactor = i % 2 == 0 ? 1f : 0.8f;
-                    outline.Add(m + tangent * (Mathf.Cos(a) * longHalf * scaleFactor) + sideAxis * (Mathf.Sin(a) * sideHalf * scaleFactor));
+                    outline.Add(liftedCenter + tangent * (Mathf.Cos(a) * longHalf * scaleFactor) + sideAxis * (Mathf.Sin(a) * sideHalf * scaleFactor));
                 }
-                AddPolygonLeaf(vertices, normals, colors, uvs, triangles, m, center, outline, leafNormal, normal, vertexColor, uv);
+                AddPolygonLeaf(vertices, normals, colors, uvs, triangles, liftedCenter, center, outline, leafNormal, normal, vertexColor, uv);
                 leafStarts.Add(firstVertex);
                 leafCounts.Add(vertices.Count - firstVertex);
                 return;
@@ -510,7 +506,6 @@ namespace CamoNet
 
             if (parameters.LeafType == CamoNetLeafType.Fern)
             {
-                Vector3 m = liftedCenter;
                 List<Vector3> outline = new List<Vector3>(14);
                 for (int i = 0; i < 7; i++)
                 {
@@ -518,15 +513,15 @@ namespace CamoNet
                     // The last point on each side (i == 6) narrows to 0.15 of the half-width,
                     // giving a pointed end.
                     float v = width * 0.5f * (i == 6 ? 0.15f : 1f);
-                    outline.Add(m + tangent * u - sideAxis * v);
+                    outline.Add(liftedCenter + tangent * u - sideAxis * v);
                 }
                 for (int i = 6; i >= 0; i--)
                 {
                     float u = ((i / 6f) - 0.5f) * length;
                     float v = width * 0.5f * (i == 6 ? 0.15f : 1f);
-                    outline.Add(m + tangent * u + sideAxis * v);
+                    outline.Add(liftedCenter + tangent * u + sideAxis * v);
                 }
-                AddPolygonLeaf(vertices, normals, colors, uvs, triangles, m, center, outline, leafNormal, normal, vertexColor, uv);
+                AddPolygonLeaf(vertices, normals, colors, uvs, triangles, liftedCenter, center, outline, leafNormal, normal, vertexColor, uv);
                 leafStarts.Add(firstVertex);
                 leafCounts.Add(vertices.Count - firstVertex);
                 return;

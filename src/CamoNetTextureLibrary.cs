@@ -13,7 +13,7 @@ namespace CamoNet
         private static readonly List<CamoNetTextureEntry> Library = new List<CamoNetTextureEntry>();
         private static bool scanned;
         private static readonly string Prefix = CamoNetInfo.TextureRoot + "/";
-        internal static System.Collections.Generic.IList<CamoNetTextureEntry> Entries
+        internal static IList<CamoNetTextureEntry> Entries
         {
             get
             {

@@ -243,7 +243,6 @@ namespace CamoNet
             visual.boundPart = part;
             visual.currentParameters = parameters;
             visual.doubleSidedGeometry = parameters.DoubleSided;
-            visual.surfaceData = data;
             visual.leafSizeCompensation = 1f;
             visual.leafDensityCompensation = ComputeDensityCompensation(visual.surfaceData, visual.transform);
             visual.baseUvs = visual.surfaceData.Uvs;
@@ -361,7 +360,7 @@ namespace CamoNet
             {
                 return null;
             }
-            var builder = new System.Text.StringBuilder(256);
+            var builder = new StringBuilder(256);
             // Source renderer scales capture in-place proportion changes of the part itself.
             Vector3 rootScale = part.transform.lossyScale;
             builder.Append(rootScale.x.ToString("F4")).Append(',')
@@ -650,11 +649,11 @@ namespace CamoNet
                 }
                 if (generatedMaterial.HasProperty("_SrcBlend"))
                 {
-                    generatedMaterial.SetInt("_SrcBlend", (int)UnityEngine.Rendering.BlendMode.SrcAlpha);
+                    generatedMaterial.SetInt("_SrcBlend", (int)BlendMode.SrcAlpha);
                 }
                 if (generatedMaterial.HasProperty("_DstBlend"))
                 {
-                    generatedMaterial.SetInt("_DstBlend", (int)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);
+                    generatedMaterial.SetInt("_DstBlend", (int)BlendMode.OneMinusSrcAlpha);
                 }
                 if (generatedMaterial.HasProperty("_ZWrite"))
                 {
@@ -662,7 +661,7 @@ namespace CamoNet
                 }
                 if (generatedMaterial.HasProperty("_Cull"))
                 {
-                    generatedMaterial.SetInt("_Cull", (int)UnityEngine.Rendering.CullMode.Back);
+                    generatedMaterial.SetInt("_Cull", (int)CullMode.Back);
                 }
                 if (generatedMaterial.HasProperty("_SpecularColor"))
                 {
@@ -686,7 +685,7 @@ namespace CamoNet
             // reversed back submesh, not from turning culling off.
             if (generatedMaterial.HasProperty("_Cull"))
             {
-                generatedMaterial.SetInt("_Cull", (int)UnityEngine.Rendering.CullMode.Back);
+                generatedMaterial.SetInt("_Cull", (int)CullMode.Back);
             }
         }
 
@@ -1147,7 +1146,7 @@ namespace CamoNet
             {
                 // Culling is off because leaves are single flat polygons that must show from both
                 // sides.
-                leafMaterial.SetInt("_Cull", (int)UnityEngine.Rendering.CullMode.Off);
+                leafMaterial.SetInt("_Cull", (int)CullMode.Off);
             }
             CamoNetLog.Info("leaf material: shader='" + shader.name + "'" + (customLit ? ", CullOff lit vertex-colour" : ", opaque cutout atlas"));
             return true;

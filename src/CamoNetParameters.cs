@@ -63,8 +63,8 @@ namespace CamoNet
             LeafScale = Mathf.Clamp(LeafScale, MinLeafScale, MaxLeafScale);
             Alpha = Mathf.Clamp(Alpha, MinAlpha, MaxAlpha);
             Tiling = Mathf.Clamp(Tiling, MinTiling, MaxTiling);
-            // Leaf types outside 0..11 fall back to Broadleaf.
-            if ((int)LeafType < 0 || (int)LeafType > 11) LeafType = CamoNetLeafType.Broadleaf;
+            // Leaf types outside Broadleaf..Maple fall back to Broadleaf.
+            if (LeafType < CamoNetLeafType.Broadleaf || LeafType > CamoNetLeafType.Maple) LeafType = CamoNetLeafType.Broadleaf;
             CamoNetLeafPalette.NormalizeColor(this);
             // Base channels are 0..255 values. BaseColor divides them by 255.
             BaseR = Mathf.Clamp(BaseR, 0f, 255f);
